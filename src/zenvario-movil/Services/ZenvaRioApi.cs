@@ -164,6 +164,9 @@ public class ZenvaRioApi
     public Task<CursoDto?> CrearCursoAsync(object datos) => _api.PostAsync<CursoDto>("/cursos", datos);
     public Task<CursoDto?> ActualizarCursoAsync(int cursoId, object datos)
         => _api.PatchAsync<CursoDto>($"/cursos/{cursoId}", datos);
+    public Task<CursoDto?> CrearCursoAsync(CursoCreateDto datos) => _api.PostAsync<CursoDto>("/cursos", datos);
+    public Task<CursoDto?> ActualizarCursoAsync(int cursoId, CursoUpdateDto datos)
+        => _api.PatchAsync<CursoDto>($"/cursos/{cursoId}", datos);
     public Task EliminarCursoAsync(int cursoId) => _api.DeleteNoContentAsync($"/cursos/{cursoId}");
     public Task<CursoDto?> SubirPortadaCursoAsync(int cursoId, Stream stream, string fileName, string contentType)
         => PostFileAsync<CursoDto>($"/cursos/{cursoId}/portada", stream, fileName, contentType);

@@ -79,7 +79,7 @@ public class Legal : ComponentBase
         loading = true;
         try
         {
-            doc = await Api.GetAsync<LegalDocDto>($"/legal/{Slug}", anonymous: true);
+            doc = await Api.GetAsync<LegalDocDto>($"/legal/{Slug}", allowAnonymous: true);
         }
         catch
         {
