@@ -3,6 +3,7 @@
 // WebApplicationBuilder, so the app's services and its Blazor components run on the web host that
 // stubs/Device serves in place of the phone's web view.
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Microsoft.Maui.Hosting
@@ -24,10 +25,9 @@ namespace Microsoft.Maui.Hosting
         private readonly WebApplicationBuilder _web =
             WebApplication.CreateBuilder(Environment.GetCommandLineArgs().Skip(1).ToArray());
 
-        public IServiceCollection Services => _web.Services;
+        public MauiAppBuilder() => _web.WebHost.UseStaticWebAssets();
 
-        /// <summary>The wrapped web host builder (stand-in only).</summary>
-        public WebApplicationBuilder WebHost => _web;
+        public IServiceCollection Services => _web.Services;
 
         public MauiApp Build() => new(_web.Build());
     }

@@ -1,0 +1,107 @@
+// Stand-in for ZenvaRio Web's database: the in-memory data, its seed and the mail outbox.
+using System.Security.Cryptography;
+using System.Text;
+
+namespace ZenvaRio.Api;
+
+public class Usuario
+{
+    public int Id { get; set; }
+    public string Username { get; set; } = "";
+    public string Nombre { get; set; } = "";
+    public string Apellido { get; set; } = "";
+    public string Email { get; set; } = "";
+    public string PasswordHash { get; set; } = "";
+    public int RolId { get; set; }
+    public bool Activo { get; set; } = true;
+    public bool EmailVerificado { get; set; }
+
+    public string NombreCompleto => $"{Nombre} {Apellido}".Trim();
+}
+
+public class Rol
+{
+    public int Id { get; set; }
+    public string Nombre { get; set; } = "";
+    public string Descripcion { get; set; } = "";
+    public bool EsSistema { get; set; } = true;
+    public List<string> Permisos { get; set; } = new();
+}
+
+public record DocumentoLegal(string Slug, string Titulo, string Html);
+
+/// <summary>Mails written as files to a folder, in place of the SMTP server.</summary>
+public class Outbox(string folder)
+{
+    private int _n;
+
+    public void Send(string to, string subject, string body)
+    {
+        Directory.CreateDirectory(folder);
+        var name = $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{++_n:D4}-{to.Replace('@', '_')}.txt";
+        File.WriteAllText(Path.Combine(folder, name), $"To: {to}\nSubject: {subject}\n\n{body}\n");
+    }
+}
+
+public class Store
+{
+    public Store(Outbox outbox, string frontendUrl)
+    {
+        Outbox = outbox;
+        FrontendUrl = frontendUrl.TrimEnd('/');
+        Roles.Add(new Rol { Id = 1, Nombre = "estudiante", Descripcion = "Estudiante de los cursos",
+            Permisos = ["cursos:leer", "evaluaciones:rendir", "ia.chat", "ia:analisis:leer"] });
+        Roles.Add(new Rol { Id = 2, Nombre = "docente", Descripcion = "Docente que crea y dicta cursos",
+            Permisos = ["cursos:leer", "cursos:crear", "cursos:editar", "evaluaciones:crear", "calificaciones:leer",
+                "ia.chat", "ia:analisis:leer", "ia:analisis:generar", "ia:infografias:generar", "ia:constructor:usar"] });
+        Roles.Add(new Rol { Id = 3, Nombre = "admin", Descripcion = "Administrador del sistema",
+            Permisos = ["usuarios:leer", "usuarios:crear", "usuarios:editar", "usuarios:eliminar", "roles:leer",
+                "permisos:leer", "sistema:configurar", "docente:validar:leer", "docente:validar:revisar",
+                "ia:configurar", "cursos:leer"] });
+        AddUsuario("admin", "Admin123!", "Ana", "Administradora", "admin@zenvario.local", 3);
+        AddUsuario("docente", "Docente123!", "Diego", "Docente", "docente@zenvario.local", 2);
+        AddUsuario("estudiante", "Estudiante123!", "Elena", "Estudiante", "estudiante@zenvario.local", 1);
+        Legal.Add(new DocumentoLegal("terminos", "Términos y condiciones",
+            "<p>Al usar ZenvaRio aceptas usar la plataforma solo con fines educativos y respetar a los demás usuarios.</p>"));
+        Legal.Add(new DocumentoLegal("privacidad", "Política de privacidad",
+            "<p>ZenvaRio guarda tus datos de cuenta y tu avance académico solo para prestarte el servicio.</p>"));
+    }
+
+    public Outbox Outbox { get; }
+    public string FrontendUrl { get; }
+    public List<Usuario> Usuarios { get; } = new();
+    public List<Rol> Roles { get; } = new();
+    public List<DocumentoLegal> Legal { get; } = new();
+    public Dictionary<string, int> Tokens { get; } = new();
+    public Dictionary<string, (int UsuarioId, DateTime Expira)> ResetTokens { get; } = new();
+    public Dictionary<int, HashSet<string>> Dispositivos { get; } = new();
+
+    public static string Hash(string password) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
+
+    public static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+
+    public Usuario AddUsuario(string username, string password, string nombre, string apellido, string email, int rolId)
+    {
+        var u = new Usuario
+        {
+            Id = Usuarios.Count == 0 ? 1 : Usuarios.Max(x => x.Id) + 1, Username = username, Nombre = nombre,
+            Apellido = apellido, Email = email, PasswordHash = Hash(password), RolId = rolId, EmailVerificado = true
+        };
+        Usuarios.Add(u);
+        return u;
+    }
+
+    public Rol Rol(Usuario u) => Roles.First(r => r.Id == u.RolId);
+
+    public List<string> Permisos(Usuario u) => Rol(u).Permisos;
+
+    public object UsuarioAuth(Usuario u) => new
+    {
+        u.Id, u.Username, u.Nombre, u.Apellido, u.Email, Rol = Rol(u).Nombre, Permisos = Permisos(u)
+    };
+
+    public object UsuarioAdmin(Usuario u) => new
+    {
+        u.Id, u.Nombre, u.Apellido, u.Email, u.Username, u.RolId, RolNombre = Rol(u).Nombre, u.Activo
+    };
+}

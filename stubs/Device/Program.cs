@@ -1,0 +1,16 @@
+// Stand-in for the phone: starts the app as MAUI would (MauiProgram.CreateMauiApp), takes the
+// BlazorWebView of its main page and serves its host page, with its root components interactive,
+// through ASP.NET Core server rendering. `dotnet run --project stubs/Device -- --urls http://127.0.0.1:5000`
+using Microsoft.AspNetCore.Components.WebView.Maui;
+using Microsoft.Maui.Controls;
+using ZenvaRio.Device;
+
+var maui = telmerix.MauiProgram.CreateMauiApp();
+var app = maui.Host;
+app.UseStaticFiles();
+app.UseAntiforgery();
+app.MapRazorComponents<HostDocument>()
+    .AddInteractiveServerRenderMode()
+    .AddAdditionalAssemblies(HostDocument.WebView(maui.Services).RootComponents
+        .Select(r => r.ComponentType!.Assembly).Distinct().ToArray());
+app.Run();
