@@ -32,6 +32,6 @@ public class ApiSettings
     public void EnsureAllowedEndpoint(string url)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
-            throw new ArgumentException("URL no permitida: use una dirección http o https.", nameof(url));
+            throw new ArgumentException("URL no permitida: use una dirección http o https.");
     }
 }

@@ -1,0 +1,75 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Hosting;
+using telmerix.Services;
+using ZenvaRio.Api;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace telmerix.Tests;
+
+/// <summary>
+/// The API stand-in in-process on a free loopback port, a device folder of its own, and the app's
+/// services from MauiProgram.CreateMauiApp() pointed at that server, for bUnit to render pages with.
+/// </summary>
+public sealed class AppHarness : IAsyncDisposable
+{
+    private readonly List<BunitContext> _contexts = new();
+
+    private AppHarness(WebApplication server, string dir)
+    {
+        Server = server;
+        Dir = dir;
+    }
+
+    public WebApplication Server { get; }
+    public string Dir { get; }
+    public string BaseUrl => Server.Urls.First();
+    public string Outbox => Path.Combine(Dir, "outbox");
+    public string DeviceDir => Path.Combine(Dir, "device");
+    public Store Store => Server.Services.GetRequiredService<Store>();
+    public MauiApp Maui { get; private set; } = null!;
+    public BunitContext Ctx { get; private set; } = null!;
+
+    public T Get<T>() where T : notnull => Maui.Services.GetRequiredService<T>();
+    public NavigationManager Nav => Ctx.Services.GetRequiredService<NavigationManager>();
+
+    public static async Task<AppHarness> StartAsync()
+    {
+        var dir = Directory.CreateTempSubdirectory("zenvario-test-").FullName;
+        var server = ApiServer.Build(["--urls", "http://127.0.0.1:0", "--ZENVARIO_OUTBOX=" + Path.Combine(dir, "outbox")]);
+        await server.StartAsync();
+        var h = new AppHarness(server, dir);
+        Environment.SetEnvironmentVariable("ZENVARIO_DEVICE_DIR", h.DeviceDir);
+        h.Restart();
+        h.Get<ApiSettings>().SetBaseUrl(h.BaseUrl);
+        return h;
+    }
+
+    /// <summary>A new start of the app on the same device (its storage stays).</summary>
+    public void Restart()
+    {
+        Maui = telmerix.MauiProgram.CreateMauiApp();
+        Ctx = new BunitContext();
+        Ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        Ctx.Services.AddFallbackServiceProvider(Maui.Services);
+        _contexts.Add(Ctx);
+    }
+
+    public async Task LoginAsync(string username, string password)
+    {
+        await Get<AuthService>().InitializeAsync();
+        await Get<AuthService>().LoginAsync(username, password);
+    }
+
+    public string[] Mails() => Directory.Exists(Outbox) ? Directory.GetFiles(Outbox).Order().Select(File.ReadAllText).ToArray() : [];
+
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var c in _contexts) await c.DisposeAsync();
+        await Server.DisposeAsync();
+        Environment.SetEnvironmentVariable("ZENVARIO_DEVICE_DIR", null);
+        try { Directory.Delete(Dir, true); } catch (IOException) { }
+    }
+}
