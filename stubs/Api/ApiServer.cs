@@ -52,6 +52,7 @@ public static class ApiServer
 
         var api = app.MapGroup("/api/v1");
         AuthEndpoints.Map(api);
+        CursoEndpoints.Map(api);
         return app;
     }
 

@@ -30,6 +30,56 @@ public class Rol
 
 public record DocumentoLegal(string Slug, string Titulo, string Html);
 
+public record Archivo(byte[] Bytes, string ContentType, string Nombre);
+
+public class Curso
+{
+    public int Id { get; set; }
+    public string Nombre { get; set; } = "";
+    public string? Descripcion { get; set; }
+    public string Nivel { get; set; } = "basico";
+    public double NotaMinimaCertificado { get; set; } = 60;
+    public int HorasCertificado { get; set; }
+    public bool Activo { get; set; } = true;
+    public string CodigoAcceso { get; set; } = "";
+    public int DocenteId { get; set; }
+    public Archivo? Portada { get; set; }
+}
+
+public class Modulo
+{
+    public int Id { get; set; }
+    public int CursoId { get; set; }
+    public string Titulo { get; set; } = "";
+    public string? Descripcion { get; set; }
+    public int Orden { get; set; }
+}
+
+public record Inscripcion(int CursoId, int EstudianteId, DateTime Fecha);
+
+public class Evaluacion
+{
+    public int Id { get; set; }
+    public int ModuloId { get; set; }
+    public string Titulo { get; set; } = "";
+    public string? Instrucciones { get; set; }
+    public int? TiempoLimiteMinutos { get; set; }
+    public int IntentosPermitidos { get; set; } = 1;
+    public decimal PuntajeAprobacion { get; set; } = 60;
+    public bool Activa { get; set; } = true;
+}
+
+public class Intento
+{
+    public int Id { get; set; }
+    public int EvaluacionId { get; set; }
+    public int EstudianteId { get; set; }
+    public DateTime Inicio { get; set; } = DateTime.UtcNow;
+    public DateTime? Fin { get; set; }
+    public double? Porcentaje { get; set; }
+    public bool? Aprobado { get; set; }
+}
+
 /// <summary>Mails written as files to a folder, in place of the SMTP server.</summary>
 public class Outbox(string folder)
 {
@@ -75,6 +125,13 @@ public class Store
     public Dictionary<string, int> Tokens { get; } = new();
     public Dictionary<string, (int UsuarioId, DateTime Expira)> ResetTokens { get; } = new();
     public Dictionary<int, HashSet<string>> Dispositivos { get; } = new();
+    public List<Curso> Cursos { get; } = new();
+    public List<Modulo> Modulos { get; } = new();
+    public List<Inscripcion> Inscripciones { get; } = new();
+    public List<Evaluacion> Evaluaciones { get; } = new();
+    public List<Intento> Intentos { get; } = new();
+
+    public static int NextId<T>(List<T> list, Func<T, int> id) => list.Count == 0 ? 1 : list.Max(id) + 1;
 
     public static string Hash(string password) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
 
@@ -84,7 +141,7 @@ public class Store
     {
         var u = new Usuario
         {
-            Id = Usuarios.Count == 0 ? 1 : Usuarios.Max(x => x.Id) + 1, Username = username, Nombre = nombre,
+            Id = NextId(Usuarios, x => x.Id), Username = username, Nombre = nombre,
             Apellido = apellido, Email = email, PasswordHash = Hash(password), RolId = rolId, EmailVerificado = true
         };
         Usuarios.Add(u);
