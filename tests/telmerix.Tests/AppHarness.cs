@@ -63,6 +63,18 @@ public sealed class AppHarness : IAsyncDisposable
         await Get<AuthService>().LoginAsync(username, password);
     }
 
+    /// <summary>A course of the seed teacher (id 2) with its modules, straight into the server's data.</summary>
+    public Curso Curso(string nombre = "Álgebra", params string[] modulos)
+    {
+        var c = new Curso { Id = Store.NextId(Store.Cursos, x => x.Id), Nombre = nombre, DocenteId = 2, CodigoAcceso = "COD" + nombre.Length + Store.Cursos.Count };
+        Store.Cursos.Add(c);
+        foreach (var t in modulos)
+            Store.Modulos.Add(new Modulo { Id = Store.NextId(Store.Modulos, x => x.Id), CursoId = c.Id, Titulo = t, Orden = Store.Modulos.Count(m => m.CursoId == c.Id) + 1 });
+        return c;
+    }
+
+    public void Inscribir(Curso c, int estudianteId = 3) => Store.Inscripciones.Add(new Inscripcion(c.Id, estudianteId, DateTime.UtcNow));
+
     public string[] Mails() => Directory.Exists(Outbox) ? Directory.GetFiles(Outbox).Order().Select(File.ReadAllText).ToArray() : [];
 
     public async ValueTask DisposeAsync()

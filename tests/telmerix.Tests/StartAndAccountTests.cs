@@ -113,7 +113,8 @@ public class StartAndAccountTests : IAsyncLifetime
         var forgot = h.Ctx.Render<ForgotPassword>();
         forgot.Find("input").Change("estudiante@zenvario.local");
         forgot.Find("form").Submit();
-        forgot.WaitForAssertion(() => Assert.Single(h.Mails()));
+        forgot.WaitForAssertion(() => Assert.Contains("recibirás un enlace", forgot.Markup));
+        Assert.Single(h.Mails());
         var link = Regex.Match(h.Mails()[0], @"\S+/restablecer-contrasena\?token=\w+").Value;
         Assert.NotEmpty(link);
 
@@ -141,8 +142,8 @@ public class StartAndAccountTests : IAsyncLifetime
         var cut = h.Ctx.Render<ResendVerification>();
         cut.Find("input").Change("luis@correo.pe");
         cut.Find("form").Submit();
-        cut.WaitForAssertion(() => Assert.Equal(2, h.Mails().Count(m => m.Contains("Subject: Verifica tu correo") && m.Contains("luis@correo.pe"))));
-        Assert.Contains("correo de verificación", cut.Markup);
+        cut.WaitForAssertion(() => Assert.Contains("correo de verificación", cut.Markup));
+        Assert.Equal(2, h.Mails().Count(m => m.Contains("Subject: Verifica tu correo") && m.Contains("luis@correo.pe")));
     }
 
     [Theory]
