@@ -53,6 +53,7 @@ public static class ApiServer
         var api = app.MapGroup("/api/v1");
         AuthEndpoints.Map(api);
         CursoEndpoints.Map(api);
+        MaterialEndpoints.Map(api);
         return app;
     }
 

@@ -69,6 +69,7 @@ public static class CursoEndpoints
             var modulos = s.Modulos.Where(m => m.CursoId == c.Id).Select(m => m.Id).ToHashSet();
             s.Modulos.RemoveAll(m => m.CursoId == c.Id);
             s.Evaluaciones.RemoveAll(e => modulos.Contains(e.ModuloId));
+            s.Materiales.RemoveAll(x => modulos.Contains(x.ModuloId));
             s.Inscripciones.RemoveAll(i => i.CursoId == c.Id);
             s.Cursos.Remove(c);
             return Results.NoContent();
@@ -114,6 +115,7 @@ public static class CursoEndpoints
         {
             var m = ModuloPropio(s, id, moduloId, ctx.User("cursos:editar"));
             s.Evaluaciones.RemoveAll(e => e.ModuloId == m.Id);
+            s.Materiales.RemoveAll(x => x.ModuloId == m.Id);
             s.Modulos.Remove(m);
             return Results.NoContent();
         });

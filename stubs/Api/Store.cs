@@ -55,6 +55,20 @@ public class Modulo
     public int Orden { get; set; }
 }
 
+public class Material
+{
+    public int Id { get; set; }
+    public int ModuloId { get; set; }
+    public string Tipo { get; set; } = "texto";
+    public string Titulo { get; set; } = "";
+    public string? Descripcion { get; set; }
+    public string? ContenidoTexto { get; set; }
+    public string? EnlaceExterno { get; set; }
+    public Archivo? Archivo { get; set; }
+    public bool Obligatorio { get; set; }
+    public int Orden { get; set; }
+}
+
 public record Inscripcion(int CursoId, int EstudianteId, DateTime Fecha);
 
 public class Evaluacion
@@ -128,6 +142,7 @@ public class Store
     public List<Curso> Cursos { get; } = new();
     public List<Modulo> Modulos { get; } = new();
     public List<Inscripcion> Inscripciones { get; } = new();
+    public List<Material> Materiales { get; } = new();
     public List<Evaluacion> Evaluaciones { get; } = new();
     public List<Intento> Intentos { get; } = new();
 
