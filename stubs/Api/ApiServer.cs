@@ -54,6 +54,7 @@ public static class ApiServer
         AuthEndpoints.Map(api);
         CursoEndpoints.Map(api);
         MaterialEndpoints.Map(api);
+        EvaluacionEndpoints.Map(api);
         return app;
     }
 

@@ -186,15 +186,27 @@ public static class CursoEndpoints
         return s.Evaluaciones.Where(e => modulos.Contains(e.ModuloId) && e.Activa);
     }
 
-    /// <summary>Progress: the share of the course's evaluations passed; apt when all are passed at or above the minimum.</summary>
+    /// <summary>Each evaluation's best finished attempt of the student.</summary>
+    private static List<Intento> Mejores(Store s, List<Evaluacion> evaluaciones, int estudianteId)
+        => evaluaciones.Select(e => s.Intentos.Where(i => i.EvaluacionId == e.Id && i.EstudianteId == estudianteId && i.Fin != null)
+            .OrderByDescending(i => i.Porcentaje).FirstOrDefault()).Where(i => i != null).Select(i => i!).ToList();
+
+    /// <summary>Apt for the certificate: every evaluation passed and the average at or above the course's minimum.</summary>
+    public static bool Apto(Store s, Curso c, int estudianteId)
+    {
+        var evaluaciones = EvaluacionesDe(s, c).ToList();
+        var mejores = Mejores(s, evaluaciones, estudianteId);
+        return evaluaciones.Count > 0 && mejores.Count(i => i.Aprobado == true) == evaluaciones.Count
+            && mejores.Average(i => i.Porcentaje ?? 0) >= c.NotaMinimaCertificado;
+    }
+
+    /// <summary>Progress: the share of the course's evaluations passed (0 while it has none).</summary>
     public static object Progreso(Store s, Curso c, int estudianteId)
     {
         var evaluaciones = EvaluacionesDe(s, c).ToList();
-        var mejores = evaluaciones.Select(e => s.Intentos.Where(i => i.EvaluacionId == e.Id && i.EstudianteId == estudianteId && i.Fin != null)
-            .OrderByDescending(i => i.Porcentaje).FirstOrDefault()).Where(i => i != null).Select(i => i!).ToList();
+        var mejores = Mejores(s, evaluaciones, estudianteId);
         var aprobadas = mejores.Count(i => i.Aprobado == true);
-        var promedio = mejores.Count == 0 ? 0 : mejores.Average(i => i.Porcentaje ?? 0);
-        var apto = evaluaciones.Count > 0 && aprobadas == evaluaciones.Count && promedio >= c.NotaMinimaCertificado;
+        var apto = Apto(s, c, estudianteId);
         return new
         {
             PorcentajeAvance = evaluaciones.Count == 0 ? 0 : Math.Round(100.0 * aprobadas / evaluaciones.Count, 1),

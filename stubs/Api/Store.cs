@@ -81,7 +81,27 @@ public class Evaluacion
     public int IntentosPermitidos { get; set; } = 1;
     public decimal PuntajeAprobacion { get; set; } = 60;
     public bool Activa { get; set; } = true;
+    public List<Pregunta> Preguntas { get; set; } = new();
 }
+
+public class Pregunta
+{
+    public int Id { get; set; }
+    public string Enunciado { get; set; } = "";
+    public int Orden { get; set; }
+    public decimal Puntaje { get; set; } = 1;
+    public List<Opcion> Opciones { get; set; } = new();
+}
+
+public class Opcion
+{
+    public int Id { get; set; }
+    public string Texto { get; set; } = "";
+    public bool EsCorrecta { get; set; }
+    public int Orden { get; set; }
+}
+
+public record Certificado(string Codigo, int CursoId, int EstudianteId, DateTime FechaEmision);
 
 public class Intento
 {
@@ -90,6 +110,9 @@ public class Intento
     public int EstudianteId { get; set; }
     public DateTime Inicio { get; set; } = DateTime.UtcNow;
     public DateTime? Fin { get; set; }
+    public Dictionary<int, int> Respuestas { get; } = new();
+    public decimal PuntajeObtenido { get; set; }
+    public decimal PuntajeMaximo { get; set; }
     public double? Porcentaje { get; set; }
     public bool? Aprobado { get; set; }
 }
@@ -145,6 +168,11 @@ public class Store
     public List<Material> Materiales { get; } = new();
     public List<Evaluacion> Evaluaciones { get; } = new();
     public List<Intento> Intentos { get; } = new();
+    public List<Certificado> Certificados { get; } = new();
+    private int _ultimoId;
+
+    /// <summary>A new id for questions and options.</summary>
+    public int NuevoId() => ++_ultimoId;
 
     public static int NextId<T>(List<T> list, Func<T, int> id) => list.Count == 0 ? 1 : list.Max(id) + 1;
 

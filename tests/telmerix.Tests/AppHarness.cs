@@ -75,6 +75,27 @@ public sealed class AppHarness : IAsyncDisposable
 
     public void Inscribir(Curso c, int estudianteId = 3) => Store.Inscripciones.Add(new Inscripcion(c.Id, estudianteId, DateTime.UtcNow));
 
+    /// <summary>An evaluation with one point per question; the first option of each question is the right one.</summary>
+    public Evaluacion Evaluacion(Modulo m, string titulo, params string[] enunciados)
+    {
+        var e = new Evaluacion { Id = Store.NextId(Store.Evaluaciones, x => x.Id), ModuloId = m.Id, Titulo = titulo, IntentosPermitidos = 3 };
+        foreach (var t in enunciados)
+            e.Preguntas.Add(new Pregunta
+            {
+                Id = Store.NuevoId(), Enunciado = t, Orden = e.Preguntas.Count + 1,
+                Opciones = [new Opcion { Id = Store.NuevoId(), Texto = t + " (sí)", EsCorrecta = true }, new Opcion { Id = Store.NuevoId(), Texto = t + " (no)" }]
+            });
+        Store.Evaluaciones.Add(e);
+        return e;
+    }
+
+    /// <summary>A finished attempt of the student at the given percentage.</summary>
+    public void Intento(Evaluacion e, double porcentaje, int estudianteId = 3) => Store.Intentos.Add(new Intento
+    {
+        Id = Store.NextId(Store.Intentos, x => x.Id), EvaluacionId = e.Id, EstudianteId = estudianteId, Fin = DateTime.UtcNow,
+        Porcentaje = porcentaje, Aprobado = porcentaje >= (double)e.PuntajeAprobacion
+    });
+
     public string[] Mails() => Directory.Exists(Outbox) ? Directory.GetFiles(Outbox).Order().Select(File.ReadAllText).ToArray() : [];
 
     public async ValueTask DisposeAsync()

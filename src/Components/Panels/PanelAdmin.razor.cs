@@ -102,7 +102,7 @@ public class PanelAdmin : ComponentBase
         builder.CloseComponent();
         builder.AddMarkupContent(59, "\r\n    ");
 
-        builder.AddMarkupContent(60, "<a href=\"/verificar-certificado\" class=\"pe-path-card\"><i class=\"bi bi-patch-check\"></i>\r\n        <span>Verificar certificado</span></a>\r\n    ");
+        builder.AddMarkupContent(60, "<a href=\"/certificados/verificar\" class=\"pe-path-card\"><i class=\"bi bi-patch-check\"></i>\r\n        <span>Verificar certificado</span></a>\r\n    ");
         builder.AddMarkupContent(61, "<a href=\"/ajustes\" class=\"pe-path-card\"><i class=\"bi bi-sliders\"></i>\r\n        <span>Servidor API</span></a>");
         builder.CloseElement();
     }

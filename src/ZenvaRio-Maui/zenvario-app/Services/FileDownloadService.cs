@@ -90,6 +90,8 @@ public class FileDownloadService
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         if (!response.IsSuccessStatusCode)
             return null;
+        if (ext == ".bin" && response.Content.Headers.ContentType?.MediaType == "application/pdf")
+            localPath = Path.ChangeExtension(localPath, ".pdf");
 
         await using var fs = File.Create(localPath);
         await response.Content.CopyToAsync(fs, ct);
