@@ -117,6 +117,9 @@ public class SolicitudDocenteResumenDto
 
     [JsonPropertyName("fecha_solicitud")]
     public DateTime? FechaSolicitud { get; set; }
+
+    [JsonPropertyName("nombres_completos")]
+    public string NombresCompletos { get; set; } = "";
 }
 
 public class NotificacionCentroListDto

@@ -55,6 +55,8 @@ public static class ApiServer
         CursoEndpoints.Map(api);
         MaterialEndpoints.Map(api);
         EvaluacionEndpoints.Map(api);
+        PerfilEndpoints.Map(api);
+        Notificaciones.Map(api);
         return app;
     }
 

@@ -1,6 +1,4 @@
-// Stand-in for ZenvaRio Web: /auth/*, /legal/{slug}, the panels' first reads and push devices.
-using Microsoft.AspNetCore.Mvc;
-
+// Stand-in for ZenvaRio Web: /auth/*, /legal/{slug} and the admin panel's user list.
 namespace ZenvaRio.Api;
 
 public static class AuthEndpoints
@@ -9,7 +7,6 @@ public static class AuthEndpoints
     public record RegisterBody(string? Nombre, string? Apellido, string? Username, string? Email, string? Password);
     public record EmailBody(string? Email);
     public record ResetBody(string? Token, string? Password);
-    public record DispositivoBody(string? TokenFcm, string? Plataforma);
 
     public static void Map(RouteGroupBuilder api)
     {
@@ -95,22 +92,6 @@ public static class AuthEndpoints
         {
             ctx.User("usuarios:leer");
             return s.Usuarios.Select(s.UsuarioAdmin);
-        });
-
-        api.MapPost("/notificaciones/dispositivos", (DispositivoBody b, HttpContext ctx, Store s) =>
-        {
-            var u = ctx.User();
-            if (string.IsNullOrWhiteSpace(b.TokenFcm))
-                throw new ApiError(422, "Falta el token del dispositivo.", "DATOS_INVALIDOS");
-            if (!s.Dispositivos.TryGetValue(u.Id, out var set)) s.Dispositivos[u.Id] = set = new();
-            set.Add(b.TokenFcm);
-            return new { Registrado = true };
-        });
-
-        api.MapDelete("/notificaciones/dispositivos", ([FromBody] DispositivoBody b, HttpContext ctx, Store s) =>
-        {
-            s.Dispositivos.GetValueOrDefault(ctx.User().Id)?.Remove(b.TokenFcm ?? "");
-            return Results.NoContent();
         });
     }
 

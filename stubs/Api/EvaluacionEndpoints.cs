@@ -32,6 +32,11 @@ public static class EvaluacionEndpoints
             var e = new Evaluacion { Id = Store.NextId(s.Evaluaciones, x => x.Id), ModuloId = m.Id };
             Aplicar(s, e, b, nueva: true);
             s.Evaluaciones.Add(e);
+            var curso = MaterialEndpoints.CursoDe(s, m.Id);
+            if (e.Activa)
+                foreach (var i in s.Inscripciones.Where(i => i.CursoId == curso.Id))
+                    Notificaciones.Crear(s, i.EstudianteId, "evaluacion_nueva", "Nueva evaluación",
+                        $"Hay una nueva evaluación en {curso.Nombre}: {e.Titulo}.", $"/evaluaciones/{e.Id}");
             return Results.Created($"/api/v1/evaluaciones/{e.Id}", Detalle(e, conRespuestas: true));
         });
 
@@ -90,6 +95,8 @@ public static class EvaluacionEndpoints
         {
             var intento = Abierto(s, id, ctx.User("evaluaciones:rendir"));
             var e = s.Evaluaciones.First(x => x.Id == intento.EvaluacionId);
+            var curso = MaterialEndpoints.CursoDe(s, e.ModuloId);
+            var eraApto = CursoEndpoints.Apto(s, curso, intento.EstudianteId);
             intento.PuntajeMaximo = e.Preguntas.Sum(p => p.Puntaje);
             intento.PuntajeObtenido = e.Preguntas
                 .Where(p => intento.Respuestas.TryGetValue(p.Id, out var o) && p.Opciones.Any(x => x.Id == o && x.EsCorrecta))
@@ -97,6 +104,13 @@ public static class EvaluacionEndpoints
             intento.Porcentaje = intento.PuntajeMaximo == 0 ? 0 : Math.Round((double)(100 * intento.PuntajeObtenido / intento.PuntajeMaximo), 1);
             intento.Aprobado = intento.Porcentaje >= (double)e.PuntajeAprobacion;
             intento.Fin = DateTime.UtcNow;
+            var estudiante = s.Usuarios.First(x => x.Id == intento.EstudianteId);
+            if (intento.Porcentaje < UmbralRiesgo)
+                Notificaciones.Crear(s, curso.DocenteId, "rendimiento_bajo", "Rendimiento bajo",
+                    $"{estudiante.NombreCompleto} obtuvo {intento.Porcentaje:0}% en {e.Titulo} ({curso.Nombre}).", "/calificaciones");
+            if (!eraApto && CursoEndpoints.Apto(s, curso, estudiante.Id))
+                Notificaciones.Crear(s, estudiante.Id, "certificado_disponible", "Certificado disponible",
+                    $"Ya puedes descargar tu certificado de {curso.Nombre}.", $"/cursos/{curso.Id}");
             return new { intento.Aprobado, intento.Porcentaje, intento.PuntajeObtenido, intento.PuntajeMaximo };
         });
 

@@ -15,6 +15,15 @@ public class Usuario
     public int RolId { get; set; }
     public bool Activo { get; set; } = true;
     public bool EmailVerificado { get; set; }
+    public string? Descripcion { get; set; }
+    public string? Telefono { get; set; }
+    public string? Ciudad { get; set; }
+    public string? Institucion { get; set; }
+    public string? SitioWeb { get; set; }
+    public string Visibilidad { get; set; } = "institucional";
+    public Dictionary<string, string>? RedesSociales { get; set; }
+    public Archivo? Foto { get; set; }
+    public Archivo? Banner { get; set; }
 
     public string NombreCompleto => $"{Nombre} {Apellido}".Trim();
 }
@@ -68,6 +77,41 @@ public class Material
     public bool Obligatorio { get; set; }
     public int Orden { get; set; }
 }
+
+public class SolicitudDocente
+{
+    public int Id { get; set; }
+    public int UsuarioId { get; set; }
+    public string Estado { get; set; } = "pendiente";
+    public DateTime FechaSolicitud { get; set; } = DateTime.UtcNow;
+    public Dictionary<string, string> Datos { get; set; } = new();
+    public Archivo ArchivoMineduc { get; set; } = null!;
+    public Archivo ArchivoCedula { get; set; } = null!;
+    public string? Observaciones { get; set; }
+}
+
+public class Notificacion
+{
+    public int Id { get; set; }
+    public int UsuarioId { get; set; }
+    public string Tipo { get; set; } = "";
+    public string Titulo { get; set; } = "";
+    public string Mensaje { get; set; } = "";
+    public string? Ruta { get; set; }
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+    public bool Leida { get; set; }
+}
+
+public class PreferenciasPush
+{
+    public bool EvaluacionNueva { get; set; } = true;
+    public bool CertificadoDisponible { get; set; } = true;
+    public bool RendimientoBajo { get; set; } = true;
+    public bool IaRespuesta { get; set; } = true;
+}
+
+/// <summary>A push message handed to the push service for one device token.</summary>
+public record PushEnviado(string TokenFcm, string Titulo, string Mensaje, string? Ruta);
 
 public record Inscripcion(int CursoId, int EstudianteId, DateTime Fecha);
 
@@ -169,6 +213,10 @@ public class Store
     public List<Evaluacion> Evaluaciones { get; } = new();
     public List<Intento> Intentos { get; } = new();
     public List<Certificado> Certificados { get; } = new();
+    public List<SolicitudDocente> Solicitudes { get; } = new();
+    public List<Notificacion> Notificaciones { get; } = new();
+    public Dictionary<int, PreferenciasPush> Preferencias { get; } = new();
+    public List<PushEnviado> Pushes { get; } = new();
     private int _ultimoId;
 
     /// <summary>A new id for questions and options.</summary>

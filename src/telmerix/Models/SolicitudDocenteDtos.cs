@@ -33,5 +33,17 @@ namespace telmerix.Models
 
         [JsonPropertyName("observaciones")]
         public string? Observaciones { get; set; }
+
+        [JsonPropertyName("cedula")]
+        public string Cedula { get; set; } = "";
+
+        [JsonPropertyName("especialidad")]
+        public string Especialidad { get; set; } = "";
+
+        [JsonPropertyName("archivo_mineduc_url")]
+        public string ArchivoMineducUrl { get; set; } = "";
+
+        [JsonPropertyName("archivo_cedula_url")]
+        public string ArchivoCedulaUrl { get; set; } = "";
     }
 }
