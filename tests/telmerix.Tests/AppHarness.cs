@@ -51,6 +51,7 @@ public sealed class AppHarness : IAsyncDisposable
     public void Restart()
     {
         Maui = telmerix.MauiProgram.CreateMauiApp();
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         Ctx = new BunitContext();
         Ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         Ctx.Services.AddFallbackServiceProvider(Maui.Services);

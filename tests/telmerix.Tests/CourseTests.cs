@@ -21,16 +21,16 @@ public class CourseTests : IAsyncLifetime
         var cut = h.Ctx.Render<Cursos>();
         cut.WaitForAssertion(() => cut.Find("input[placeholder='Código del curso']"));
 
-        cut.Find("button.pe-btn-primary").Click();
+        cut.Find("button.pe-btn-primary").ClickAndWait();
         Assert.Empty(cut.FindAll(".pe-alert"));
 
-        cut.Find("input").Change("NOEXISTE");
-        cut.Find("button.pe-btn-primary").Click();
+        cut.Find("input").ChangeAndWait("NOEXISTE");
+        cut.Find("button.pe-btn-primary").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Equal("El código de acceso no corresponde a ningún curso activo.", cut.Find(".pe-alert-danger").TextContent));
         Assert.Empty(h.Store.Inscripciones);
 
-        cut.Find("input").Change(curso.CodigoAcceso.ToLowerInvariant());
-        cut.Find("button.pe-btn-primary").Click();
+        cut.Find("input").ChangeAndWait(curso.CodigoAcceso.ToLowerInvariant());
+        cut.Find("button.pe-btn-primary").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Equal("¡Inscripción exitosa!", cut.Find(".pe-alert-success").TextContent));
         Assert.Contains("Historia del Perú", cut.Find(".pe-course-card").TextContent);
         Assert.Equal(3, h.Store.Inscripciones.Single().EstudianteId);
@@ -42,30 +42,29 @@ public class CourseTests : IAsyncLifetime
         await h.LoginAsync("docente", "Docente123!");
         h.Nav.NavigateTo("/cursos/nuevo");
         var nuevo = h.Ctx.Render<CursoEditar>();
-        nuevo.FindAll("button").Last().Click();
+        nuevo.FindAll("button").Last().ClickAndWait();
         Assert.Equal("El nombre es obligatorio.", nuevo.Find(".pe-alert").TextContent);
 
-        nuevo.FindAll("input")[0].Change("Química");
-        nuevo.Find("textarea").Change("Enlaces y reacciones");
-        nuevo.Find("select").Change("avanzado");
-        nuevo.FindAll("input")[1].Change("70");
-        nuevo.FindAll("input")[2].Change("40");
-        nuevo.FindAll("button").Last().Click();
+        nuevo.FindAll("input")[0].ChangeAndWait("Química");
+        nuevo.Find("textarea").ChangeAndWait("Enlaces y reacciones");
+        nuevo.Find("select").ChangeAndWait("avanzado");
+        nuevo.FindAll("input")[1].ChangeAndWait("70");
+        nuevo.FindAll("input")[2].ChangeAndWait("40");
+        nuevo.FindAll("button").Last().ClickAndWait();
         nuevo.WaitForAssertion(() => Assert.Matches(@"/cursos/\d+$", h.Nav.Uri));
         var c = h.Store.Cursos.Single();
         Assert.EndsWith($"/cursos/{c.Id}", h.Nav.Uri);
         Assert.Equal(("Química", "Enlaces y reacciones", "avanzado", 70.0, 40, 2), (c.Nombre, c.Descripcion, c.Nivel, c.NotaMinimaCertificado, c.HorasCertificado, c.DocenteId));
 
         var editar = h.Ctx.Render<CursoEditar>(p => p.Add(x => x.CursoId, c.Id));
-        editar.WaitForState(() => editar.RenderCount >= 2);
-        Assert.Equal(c.CodigoAcceso, editar.Find("input[readonly]").GetAttribute("value"));
-        editar.FindAll("input")[0].Change("Química orgánica");
-        editar.Find("#chkActivo").Change(false);
-        editar.Find("button.pe-btn-primary").Click();
+        editar.WaitForAssertion(() => Assert.Equal(c.CodigoAcceso, editar.Find("input[readonly]").GetAttribute("value")));
+        editar.FindAll("input")[0].ChangeAndWait("Química orgánica");
+        editar.Find("#chkActivo").ChangeAndWait(false);
+        editar.Find("button.pe-btn-primary").ClickAndWait();
         editar.WaitForAssertion(() => Assert.DoesNotContain("Guardando", editar.Markup));
         Assert.Equal(("Química orgánica", false), (c.Nombre, c.Activo));
 
-        editar.Find("button.btn-outline-danger").Click();
+        editar.Find("button.btn-outline-danger").ClickAndWait();
         editar.WaitForAssertion(() => Assert.EndsWith("/cursos", h.Nav.Uri));
         Assert.Empty(h.Store.Cursos);
     }
@@ -101,28 +100,27 @@ public class CourseTests : IAsyncLifetime
         var c = h.Curso("Arte");
         await h.LoginAsync("docente", "Docente123!");
         var nuevo = h.Ctx.Render<ModuloEditar>(p => p.Add(x => x.CursoId, c.Id));
-        nuevo.Find("button.pe-btn-primary").Click();
+        nuevo.Find("button.pe-btn-primary").ClickAndWait();
         Assert.Equal("Título obligatorio.", nuevo.Find(".pe-alert").TextContent);
-        nuevo.FindAll("input")[0].Change("Color");
-        nuevo.Find("textarea").Change("Teoría del color");
-        nuevo.FindAll("input")[1].Change("3");
-        nuevo.Find("button.pe-btn-primary").Click();
+        nuevo.FindAll("input")[0].ChangeAndWait("Color");
+        nuevo.Find("textarea").ChangeAndWait("Teoría del color");
+        nuevo.FindAll("input")[1].ChangeAndWait("3");
+        nuevo.Find("button.pe-btn-primary").ClickAndWait();
         nuevo.WaitForAssertion(() => Assert.EndsWith($"/cursos/{c.Id}", h.Nav.Uri));
         var m = h.Store.Modulos.Single();
         Assert.Equal(("Color", "Teoría del color", 3), (m.Titulo, m.Descripcion, m.Orden));
 
         var editar = h.Ctx.Render<ModuloEditar>(p => p.Add(x => x.CursoId, c.Id).Add(x => x.ModuloId, m.Id));
-        editar.WaitForState(() => editar.RenderCount >= 2);
-        Assert.Equal("Color", editar.Find("input").GetAttribute("value"));
-        editar.FindAll("input")[0].Change("Color y luz");
-        editar.FindAll("input")[1].Change("1");
+        editar.WaitForAssertion(() => Assert.Equal("Color", editar.Find("input").GetAttribute("value")));
+        editar.FindAll("input")[0].ChangeAndWait("Color y luz");
+        editar.FindAll("input")[1].ChangeAndWait("1");
         h.Nav.NavigateTo("/");
-        editar.Find("button.pe-btn-primary").Click();
+        editar.Find("button.pe-btn-primary").ClickAndWait();
         editar.WaitForAssertion(() => Assert.EndsWith($"/cursos/{c.Id}", h.Nav.Uri));
         Assert.Equal(("Color y luz", 1), (m.Titulo, m.Orden));
 
         h.Nav.NavigateTo("/");
-        editar.Find("button.btn-outline-danger").Click();
+        editar.Find("button.btn-outline-danger").ClickAndWait();
         editar.WaitForAssertion(() => Assert.EndsWith($"/cursos/{c.Id}", h.Nav.Uri));
         Assert.Empty(h.Store.Modulos);
     }
@@ -137,11 +135,11 @@ public class CourseTests : IAsyncLifetime
         var cut = h.Ctx.Render<Inscripciones>(p => p.Add(x => x.CursoId, c.Id));
         cut.WaitForAssertion(() => Assert.Contains("Inscritos (1)", cut.Markup));
 
-        cut.Find("button.pe-btn-primary").Click();
+        cut.Find("button.pe-btn-primary").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Contains("Inscritos (2)", cut.Markup));
         Assert.Contains(h.Store.Inscripciones, i => i.EstudianteId == 3);
 
-        cut.FindAll("button.btn-outline-danger")[0].Click();
+        cut.FindAll("button.btn-outline-danger")[0].ClickAndWait();
         cut.WaitForAssertion(() => Assert.Contains("Inscritos (1)", cut.Markup));
         Assert.Equal(3, h.Store.Inscripciones.Single().EstudianteId);
     }

@@ -31,22 +31,22 @@ public class EvaluationTests : IAsyncLifetime
     {
         await h.LoginAsync("docente", "Docente123!");
         var cut = h.Ctx.Render<EvaluacionEditor>(p => p.Add(x => x.CursoId, curso.Id).Add(x => x.ModuloId, modulo.Id));
-        void Crear() => Boton(cut, "Crear evaluación").Click();
+        void Crear() => Boton(cut, "Crear evaluación").ClickAndWait();
         string Error() => cut.Find(".pe-alert").TextContent;
 
         Crear();
         Assert.Equal("Título obligatorio.", Error());
-        cut.Find("input").Change("Suma de fracciones");
+        cut.Find("input").ChangeAndWait("Suma de fracciones");
         Crear();
         Assert.Equal("Completa todos los enunciados.", Error());
-        cut.Find("textarea[placeholder='Enunciado']").Change("¿1/2 + 1/2?");
-        cut.Find("input[placeholder='Opción 1']").Change("1/4");
+        cut.Find("textarea[placeholder='Enunciado']").ChangeAndWait("¿1/2 + 1/2?");
+        cut.Find("input[placeholder='Opción 1']").ChangeAndWait("1/4");
         Crear();
         Assert.Equal("Cada pregunta necesita al menos 2 opciones.", Error());
-        Boton(cut, "+ Opción").Click();
-        cut.Find("input[placeholder='Opción 2']").Change("1");
-        cut.FindAll("input[type=radio]")[1].Change(true);
-        cut.FindAll("input[type=number]")[1].Change("5");
+        Boton(cut, "+ Opción").ClickAndWait();
+        cut.Find("input[placeholder='Opción 2']").ChangeAndWait("1");
+        cut.FindAll("input[type=radio]")[1].ChangeAndWait(true);
+        cut.FindAll("input[type=number]")[1].ChangeAndWait("5");
         Crear();
         cut.WaitForAssertion(() => Assert.Matches(@"/evaluaciones/\d+/vista-previa$", h.Nav.Uri));
 
@@ -82,21 +82,22 @@ public class EvaluationTests : IAsyncLifetime
         await h.LoginAsync("estudiante", "Estudiante123!");
 
         var cut = Rendir(e);
-        Boton(cut, "Comenzar").Click();
+        Boton(cut, "Comenzar").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Contains("Uno", cut.Find(".pe-glass-card").TextContent));
-        Boton(cut, "Uno (sí)").Click();
-        Boton(cut, "Siguiente").Click();
-        cut.WaitForAssertion(() => Boton(cut, "Dos (no)").Click());
-        Boton(cut, "Finalizar").Click();
+        Boton(cut, "Uno (sí)").ClickAndWait();
+        Boton(cut, "Siguiente").ClickAndWait();
+        cut.WaitForAssertion(() => Boton(cut, "Dos (no)"));
+        Boton(cut, "Dos (no)").ClickAndWait();
+        Boton(cut, "Finalizar").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Contains("No aprobado", cut.Markup));
         Assert.Contains("50.0", cut.Markup);
         Assert.Contains("1 / 2", cut.Markup);
 
         e.TiempoLimiteMinutos = 1;
         var tiempo = Rendir(e);
-        Boton(tiempo, "Comenzar").Click();
+        Boton(tiempo, "Comenzar").ClickAndWait();
         tiempo.WaitForAssertion(() => Assert.Contains("01:00", tiempo.Markup));
-        Boton(tiempo, "Uno (sí)").Click();
+        Boton(tiempo, "Uno (sí)").ClickAndWait();
         typeof(EvaluacionRendir).GetField("segundosRestantes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
             .SetValue(tiempo.Instance, 2);
         tiempo.WaitForAssertion(() => Assert.Contains("No aprobado", tiempo.Markup), TimeSpan.FromSeconds(10));
@@ -104,7 +105,7 @@ public class EvaluationTests : IAsyncLifetime
         Assert.Equal((50.0, 1), (segundo.Porcentaje, segundo.Respuestas.Count));
 
         var agotado = Rendir(e);
-        Boton(agotado, "Comenzar").Click();
+        Boton(agotado, "Comenzar").ClickAndWait();
         agotado.WaitForAssertion(() => Assert.Equal("Ya usaste los intentos permitidos de esta evaluación (2).", agotado.Find(".pe-alert").TextContent));
     }
 
@@ -122,7 +123,7 @@ public class EvaluationTests : IAsyncLifetime
         Assert.Contains("Parcial", cut.Markup);
         Assert.DoesNotContain("Otro", cut.Markup);
 
-        Boton(cut, "Exportar").Click();
+        Boton(cut, "Exportar").ClickAndWait();
         var log = Path.Combine(h.DeviceDir, "launcher.log");
         cut.WaitForAssertion(() => Assert.True(File.Exists(log)));
         using var libro = new XLWorkbook(File.ReadAllText(log).Trim());
@@ -158,7 +159,8 @@ public class EvaluationTests : IAsyncLifetime
 
         h.Intento(e, 80);
         var cut = h.Ctx.Render<CursoDetalle>(p => p.Add(x => x.CursoId, curso.Id));
-        cut.WaitForAssertion(() => Boton(cut, "Descargar certificado PDF").Click());
+        cut.WaitForAssertion(() => Boton(cut, "Descargar certificado PDF"));
+        Boton(cut, "Descargar certificado PDF").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Contains("Certificado PDF guardado en la carpeta Descargas.", cut.Markup));
         var pdf = File.ReadAllBytes(Path.Combine(h.DeviceDir, "Download", $"certificado-curso-{curso.Id}.pdf"));
         Assert.StartsWith("%PDF-1.4", System.Text.Encoding.Latin1.GetString(pdf));

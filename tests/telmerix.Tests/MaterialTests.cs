@@ -30,17 +30,17 @@ public class MaterialTests : IAsyncLifetime
 
     private void Guardar(IRenderedComponent<MaterialEditar> cut, string? boton = "button.pe-btn-primary")
     {
-        cut.Find(boton!).Click();
+        cut.Find(boton!).ClickAndWait();
         cut.WaitForAssertion(() => Assert.EndsWith($"/cursos/{curso.Id}", h.Nav.Uri));
     }
 
     private void Nuevo(string tipo, string titulo, string? contenido = null, bool obligatorio = false)
     {
         var cut = Editor();
-        cut.Find("select").Change(tipo);
-        cut.Find("input").Change(titulo);
-        if (contenido != null) cut.FindAll(".pe-input")[2].Change(contenido);
-        if (obligatorio) cut.Find("#chkObl").Change(true);
+        cut.Find("select").ChangeAndWait(tipo);
+        cut.Find("input").ChangeAndWait(titulo);
+        if (contenido != null) cut.FindAll(".pe-input")[2].ChangeAndWait(contenido);
+        if (obligatorio) cut.Find("#chkObl").ChangeAndWait(true);
         Guardar(cut);
     }
 
@@ -49,7 +49,7 @@ public class MaterialTests : IAsyncLifetime
     {
         await h.LoginAsync("docente", "Docente123!");
         var vacio = Editor();
-        vacio.Find("button.pe-btn-primary").Click();
+        vacio.Find("button.pe-btn-primary").ClickAndWait();
         Assert.Equal("Título obligatorio.", vacio.Find(".pe-alert").TextContent);
 
         Nuevo("texto", "La célula", "<p>Unidad de la vida</p>", obligatorio: true);
@@ -57,9 +57,9 @@ public class MaterialTests : IAsyncLifetime
         Nuevo("video", "Mitosis", "https://youtu.be/dQw4w9WgXcQ");
 
         var pdf = Editor();
-        pdf.Find("select").Change("pdf");
-        pdf.Find("input").Change("Guía");
-        pdf.Find("button.pe-btn-primary").Click();
+        pdf.Find("select").ChangeAndWait("pdf");
+        pdf.Find("input").ChangeAndWait("Guía");
+        pdf.Find("button.pe-btn-primary").ClickAndWait();
         Assert.Equal("Selecciona un PDF.", pdf.Find(".pe-alert").TextContent);
         pdf.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary("%PDF-1.4 guía"u8.ToArray(), "guia.pdf", contentType: "application/pdf"));
         Guardar(pdf);
@@ -71,7 +71,7 @@ public class MaterialTests : IAsyncLifetime
 
         var editar = Editor(h.Store.Materiales[1].Id);
         Assert.Equal("Atlas", editar.Find("input").GetAttribute("value"));
-        editar.Find("input").Change("Atlas celular");
+        editar.Find("input").ChangeAndWait("Atlas celular");
         Guardar(editar);
         Assert.Equal(("Atlas celular", "https://atlas.example.org/celula"), (h.Store.Materiales[1].Titulo, h.Store.Materiales[1].EnlaceExterno));
 
@@ -84,14 +84,14 @@ public class MaterialTests : IAsyncLifetime
     {
         await h.LoginAsync("docente", "Docente123!");
         var cut = Editor();
-        cut.Find("select").Change("infografia_ia");
-        cut.Find("button.pe-btn-outline").Click();
+        cut.Find("select").ChangeAndWait("infografia_ia");
+        cut.Find("button.pe-btn-outline").ClickAndWait();
         Assert.Equal("Indica el tema de la infografía.", cut.Find(".pe-alert").TextContent);
 
-        cut.FindAll("input")[1].Change("Fotosíntesis");
-        cut.Find("textarea").Change("Identificar los reactivos\nExplicar la fase luminosa");
-        cut.FindAll("select")[2].Change("corta");
-        cut.Find("button.pe-btn-outline").Click();
+        cut.FindAll("input")[1].ChangeAndWait("Fotosíntesis");
+        cut.Find("textarea").ChangeAndWait("Identificar los reactivos\nExplicar la fase luminosa");
+        cut.FindAll("select")[2].ChangeAndWait("corta");
+        cut.Find("button.pe-btn-outline").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Contains("Explicar la fase luminosa", cut.Find(".pe-infografia-preview .pe-infografia-wrap").InnerHtml));
         Assert.Equal("Infografía: Fotosíntesis", cut.Find("input").GetAttribute("value"));
         Guardar(cut);
@@ -125,7 +125,7 @@ public class MaterialTests : IAsyncLifetime
 
         var pagina = h.Ctx.Render<CursoDetalle>(p => p.Add(x => x.CursoId, curso.Id));
         pagina.WaitForAssertion(() => Assert.Equal(7, pagina.FindAll(".pe-material-row").Count));
-        pagina.FindAll(".pe-material-row")[0].Click();
+        pagina.FindAll(".pe-material-row")[0].ClickAndWait();
         Assert.EndsWith($"/cursos/{curso.Id}/material/{texto.Id}", h.Nav.Uri);
         var desdeCurso = h.Ctx.Render<MaterialVer>(p => p.Add(x => x.CursoId, curso.Id).Add(x => x.MaterialId, texto.Id));
         desdeCurso.WaitForAssertion(() => Assert.Equal("Las mitocondrias", desdeCurso.Find(".pe-material-texto #lectura").TextContent));
@@ -144,7 +144,7 @@ public class MaterialTests : IAsyncLifetime
         visor.WaitForAssertion(() => Assert.Equal("data:application/pdf;base64,JVBERi0xLjQ=", visor.Find("iframe.pe-pdf-frame").GetAttribute("src")));
 
         var link = Abrir(enlace);
-        link.Find(".pe-enlace-card button").Click();
+        link.Find(".pe-enlace-card button").ClickAndWait();
         link.WaitForAssertion(() => Assert.Equal("https://atlas.example.org/celula\n", File.ReadAllText(Path.Combine(h.DeviceDir, "browser.log"))));
     }
 }

@@ -55,10 +55,10 @@ public class ProfileTests : IAsyncLifetime
         IElement Campo(string etiqueta) => cut.FindAll(".mb-2, .mb-3").First(d => d.QuerySelector("label")?.TextContent == etiqueta).QuerySelector("input, textarea")!;
         cut.WaitForAssertion(() => Assert.Equal("Elena", Campo("Nombre").GetAttribute("value")));
 
-        Campo("Ciudad").Change("Cusco");
-        Campo("LinkedIn").Change("https://linkedin.com/in/elena");
-        cut.Find("select").Change("privado");
-        Boton(cut, "Guardar perfil").Click();
+        Campo("Ciudad").ChangeAndWait("Cusco");
+        Campo("LinkedIn").ChangeAndWait("https://linkedin.com/in/elena");
+        cut.Find("select").ChangeAndWait("privado");
+        Boton(cut, "Guardar perfil").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Equal("Perfil actualizado.", cut.Find(".pe-alert-success").TextContent));
         Assert.Equal(("Cusco", "privado", "https://linkedin.com/in/elena"), (Estudiante.Ciudad, Estudiante.Visibilidad, Estudiante.RedesSociales!["linkedin"]));
 
@@ -68,27 +68,27 @@ public class ProfileTests : IAsyncLifetime
         cut.FindComponents<InputFile>()[1].UploadFiles(InputFileContent.CreateFromBinary(Png, "banner.png", contentType: "image/png"));
         cut.WaitForAssertion(() => Assert.Equal("Banner actualizado.", cut.Find(".pe-alert-success").TextContent));
         Assert.Equal(Png, Estudiante.Banner!.Bytes);
-        Boton(cut, "Quitar avatar").Click();
+        Boton(cut, "Quitar avatar").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Equal("Avatar eliminado.", cut.Find(".pe-alert-success").TextContent));
-        Boton(cut, "Quitar banner").Click();
+        Boton(cut, "Quitar banner").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Equal("Banner eliminado.", cut.Find(".pe-alert-success").TextContent));
         Assert.Equal((null, null), (Estudiante.Foto, Estudiante.Banner));
 
-        Campo("Nuevo correo").Change("elena@nuevo.pe");
-        Campo("Contraseña actual").Change("mala");
-        Boton(cut, "Solicitar cambio de correo").Click();
+        Campo("Nuevo correo").ChangeAndWait("elena@nuevo.pe");
+        Campo("Contraseña actual").ChangeAndWait("mala");
+        Boton(cut, "Solicitar cambio de correo").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Equal("La contraseña actual es incorrecta.", cut.Find(".pe-alert-danger").TextContent));
-        Campo("Contraseña actual").Change("Estudiante123!");
-        Boton(cut, "Solicitar cambio de correo").Click();
+        Campo("Contraseña actual").ChangeAndWait("Estudiante123!");
+        Boton(cut, "Solicitar cambio de correo").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Contains("elena@nuevo.pe", cut.FindAll(".pe-alert-success").Last().TextContent));
         Assert.Contains(h.Mails(), m => m.StartsWith("To: elena@nuevo.pe") && m.Contains("Confirma tu nuevo correo"));
 
         void Password(string actual, string nueva, string confirmar)
         {
-            cut.FindAll("input[autocomplete=current-password]")[0].Change(actual);
-            cut.FindAll("input[autocomplete=new-password]")[0].Change(nueva);
-            cut.FindAll("input[autocomplete=new-password]")[1].Change(confirmar);
-            Boton(cut, "Actualizar contraseña").Click();
+            cut.FindAll("input[autocomplete=current-password]")[0].ChangeAndWait(actual);
+            cut.FindAll("input[autocomplete=new-password]")[0].ChangeAndWait(nueva);
+            cut.FindAll("input[autocomplete=new-password]")[1].ChangeAndWait(confirmar);
+            Boton(cut, "Actualizar contraseña").ClickAndWait();
         }
         Password("Estudiante123!", "abc12345", "abc1234");
         Assert.Equal("La confirmación no coincide.", cut.Find(".pe-alert-danger").TextContent);
@@ -104,8 +104,8 @@ public class ProfileTests : IAsyncLifetime
         cut.WaitForAssertion(() => Assert.Equal("Contraseña actualizada.", cut.FindAll(".pe-alert-success").Last().TextContent));
         await h.LoginAsync("estudiante", "Nueva2026");
 
-        cut.FindAll("input[type=password]").Last().Change("Nueva2026");
-        Boton(cut, "Eliminar mi cuenta").Click();
+        cut.FindAll("input[type=password]").Last().ChangeAndWait("Nueva2026");
+        Boton(cut, "Eliminar mi cuenta").ClickAndWait();
         cut.WaitForAssertion(() => Assert.EndsWith("/login", h.Nav.Uri));
         Assert.False(h.Get<AuthService>().IsAuthenticated);
         await Assert.ThrowsAsync<ApiException>(() => h.LoginAsync("estudiante", "Nueva2026"));
@@ -125,27 +125,27 @@ public class ProfileTests : IAsyncLifetime
         var cut = h.Ctx.Render<telmerix.Components.Pages.SolicitudDocente>();
         cut.WaitForAssertion(() => Boton(cut, "Enviar solicitud"));
         string[] datos = ["Elena Estudiante", "0102030405", "elena@colegio.edu.ec", "0999999999", "Química", "Universidad Central", "MIN-123"];
-        for (var i = 0; i < datos.Length; i++) cut.FindAll("input")[i].Change(datos[i]);
+        for (var i = 0; i < datos.Length; i++) cut.FindAll("input")[i].ChangeAndWait(datos[i]);
 
-        Boton(cut, "Enviar solicitud").Click();
+        Boton(cut, "Enviar solicitud").ClickAndWait();
         Assert.Equal("Debes adjuntar ambos documentos (MINEDUC y copia de cédula).", cut.Find(".pe-alert").TextContent);
 
         Picker();
-        cut.FindAll("button.pe-btn-outline")[0].Click();
+        cut.FindAll("button.pe-btn-outline")[0].ClickAndWait();
         cut.WaitForAssertion(() => Assert.False(cut.FindAll("button.pe-btn-outline")[0].HasAttribute("disabled")));
         Assert.DoesNotContain("bi-check-circle", cut.Markup);
 
         Picker(("notas.txt", "hola"u8.ToArray()));
-        cut.FindAll("button.pe-btn-outline")[0].Click();
+        cut.FindAll("button.pe-btn-outline")[0].ClickAndWait();
         cut.WaitForAssertion(() => Assert.Equal("Formato no permitido. Use PDF, JPG o PNG.", cut.Find(".pe-alert").TextContent));
 
         Picker(("titulo.pdf", "%PDF-1.4 mineduc"u8.ToArray()));
-        cut.FindAll("button.pe-btn-outline")[0].Click();
+        cut.FindAll("button.pe-btn-outline")[0].ClickAndWait();
         cut.WaitForAssertion(() => Assert.Contains("titulo.pdf", cut.Markup));
         Picker(("cedula.png", Png));
-        cut.FindAll("button.pe-btn-outline")[1].Click();
+        cut.FindAll("button.pe-btn-outline")[1].ClickAndWait();
         cut.WaitForAssertion(() => Assert.Contains("cedula.png", cut.Markup));
-        Boton(cut, "Enviar solicitud").Click();
+        Boton(cut, "Enviar solicitud").ClickAndWait();
 
         cut.WaitForAssertion(() => Assert.Contains("pendiente", cut.Find(".pe-glass-card strong").TextContent));
         Assert.Empty(cut.FindAll("button.pe-btn-primary"));
@@ -171,23 +171,23 @@ public class ProfileTests : IAsyncLifetime
 
         var cut = h.Ctx.Render<ValidacionDocentes>();
         cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll(".pe-solicitud").Count));
-        cut.FindAll(".pe-solicitud").Single(x => x.TextContent.Contains("Elena")).QuerySelector("button")!.Click();
+        cut.FindAll(".pe-solicitud").Single(x => x.TextContent.Contains("Elena")).QuerySelector("button")!.ClickAndWait();
         cut.WaitForAssertion(() => Assert.Contains("Elena Estudiante", cut.Find(".pe-solicitud-detalle").TextContent));
         Assert.Contains("MIN-9", cut.Find(".pe-solicitud-detalle").TextContent);
-        Boton(cut, "Copia de cédula").Click();
+        Boton(cut, "Copia de cédula").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Equal("Documento guardado en Descargas.", cut.Find(".pe-alert-success").TextContent));
         Assert.Equal(Png, File.ReadAllBytes(Path.Combine(h.DeviceDir, "Download", "solicitud-1-cedula.png")));
 
-        cut.Find(".pe-solicitud-detalle textarea").Change("Documentos en regla");
-        Boton(cut, "Aprobar").Click();
+        cut.Find(".pe-solicitud-detalle textarea").ChangeAndWait("Documentos en regla");
+        Boton(cut, "Aprobar").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Equal("Solicitud aprobada.", cut.Find(".pe-alert-success").TextContent));
         Assert.Single(cut.FindAll(".pe-solicitud"));
-        cut.Find(".pe-solicitud button").Click();
+        cut.Find(".pe-solicitud button").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Contains("Omar Ortiz", cut.Find(".pe-solicitud-detalle").TextContent));
-        Boton(cut, "Rechazar").Click();
+        Boton(cut, "Rechazar").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Equal("Solicitud rechazada.", cut.Find(".pe-alert-success").TextContent));
 
-        cut.Find("select").Change("aprobada");
+        cut.Find("select").ChangeAndWait("aprobada");
         cut.WaitForAssertion(() => Assert.Contains("Elena Estudiante", cut.Find(".pe-solicitud").TextContent));
         Assert.Equal(("aprobada", "Documentos en regla", "rechazada"), (h.Store.Solicitudes[0].Estado, h.Store.Solicitudes[0].Observaciones, h.Store.Solicitudes[1].Estado));
         await h.LoginAsync("estudiante", "Estudiante123!");

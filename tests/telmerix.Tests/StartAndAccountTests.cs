@@ -23,9 +23,9 @@ public class StartAndAccountTests : IAsyncLifetime
 
     private static void Fill(IRenderedComponent<Routes> cut, string username, string password)
     {
-        cut.Find("input[autocomplete=username]").Change(username);
-        cut.Find("input[type=password]").Change(password);
-        cut.Find("form").Submit();
+        cut.Find("input[autocomplete=username]").ChangeAndWait(username);
+        cut.Find("input[type=password]").ChangeAndWait(password);
+        cut.Find("form").SubmitAndWait();
     }
 
     [Fact]
@@ -93,8 +93,8 @@ public class StartAndAccountTests : IAsyncLifetime
         Assert.NotNull(cut.Find("a[href='/legal/terminos']"));
         Assert.NotNull(cut.Find("a[href='/legal/privacidad']"));
         string[] values = ["Rosa", "Ríos", "rosa", "rosa@correo.pe", "Rosa2026!"];
-        for (var i = 0; i < values.Length; i++) cut.FindAll("input")[i].Change(values[i]);
-        cut.Find("form").Submit();
+        for (var i = 0; i < values.Length; i++) cut.FindAll("input")[i].ChangeAndWait(values[i]);
+        cut.Find("form").SubmitAndWait();
         cut.WaitForAssertion(() => Assert.Contains("Cuenta creada", cut.Find(".pe-alert-success").TextContent));
 
         await h.LoginAsync("rosa", "Rosa2026!");
@@ -102,8 +102,8 @@ public class StartAndAccountTests : IAsyncLifetime
 
         var again = h.Ctx.Render<Register>();
         values[3] = "otra@correo.pe";
-        for (var i = 0; i < values.Length; i++) again.FindAll("input")[i].Change(values[i]);
-        again.Find("form").Submit();
+        for (var i = 0; i < values.Length; i++) again.FindAll("input")[i].ChangeAndWait(values[i]);
+        again.Find("form").SubmitAndWait();
         again.WaitForAssertion(() => Assert.Equal("El nombre de usuario ya está en uso.", again.Find(".pe-alert").TextContent));
     }
 
@@ -111,8 +111,8 @@ public class StartAndAccountTests : IAsyncLifetime
     public async Task Forgot_password_mails_a_link_whose_token_sets_a_new_password()
     {
         var forgot = h.Ctx.Render<ForgotPassword>();
-        forgot.Find("input").Change("estudiante@zenvario.local");
-        forgot.Find("form").Submit();
+        forgot.Find("input").ChangeAndWait("estudiante@zenvario.local");
+        forgot.Find("form").SubmitAndWait();
         forgot.WaitForAssertion(() => Assert.Contains("recibirás un enlace", forgot.Markup));
         Assert.Single(h.Mails());
         var link = Regex.Match(h.Mails()[0], @"\S+/restablecer-contrasena\?token=\w+").Value;
@@ -120,14 +120,14 @@ public class StartAndAccountTests : IAsyncLifetime
 
         h.Nav.NavigateTo("/restablecer-contrasena?token=no-existe");
         var bad = h.Ctx.Render<ResetPassword>();
-        bad.FindAll("input")[1].Change("NuevaClave1");
-        bad.Find("form").Submit();
+        bad.FindAll("input")[1].ChangeAndWait("NuevaClave1");
+        bad.Find("form").SubmitAndWait();
         bad.WaitForAssertion(() => Assert.Equal("El enlace no es válido o ha expirado.", bad.Find(".pe-alert").TextContent));
 
         h.Nav.NavigateTo(link[link.IndexOf("/restablecer")..]);
         var reset = h.Ctx.Render<ResetPassword>();
-        reset.FindAll("input")[1].Change("NuevaClave1");
-        reset.Find("form").Submit();
+        reset.FindAll("input")[1].ChangeAndWait("NuevaClave1");
+        reset.Find("form").SubmitAndWait();
         reset.WaitForAssertion(() => Assert.Empty(reset.FindAll(".pe-alert-danger")));
 
         await Assert.ThrowsAsync<ApiException>(() => h.LoginAsync("estudiante", "Estudiante123!"));
@@ -140,8 +140,8 @@ public class StartAndAccountTests : IAsyncLifetime
         await h.Get<AuthService>().RegisterAsync(new RegisterRequestDto
         { Nombre = "Luis", Username = "luis", Email = "luis@correo.pe", Password = "Luis2026!" });
         var cut = h.Ctx.Render<ResendVerification>();
-        cut.Find("input").Change("luis@correo.pe");
-        cut.Find("form").Submit();
+        cut.Find("input").ChangeAndWait("luis@correo.pe");
+        cut.Find("form").SubmitAndWait();
         cut.WaitForAssertion(() => Assert.Contains("correo de verificación", cut.Markup));
         Assert.Equal(2, h.Mails().Count(m => m.Contains("Subject: Verifica tu correo") && m.Contains("luis@correo.pe")));
     }
@@ -162,18 +162,18 @@ public class StartAndAccountTests : IAsyncLifetime
         var settings = h.Get<ApiSettings>();
         settings.SetBaseUrl("http://127.0.0.1:1");
         var cut = h.Ctx.Render<Ajustes>();
-        cut.Find("input").Change("ftp://servidor");
-        cut.Find("button").Click();
+        cut.Find("input").ChangeAndWait("ftp://servidor");
+        cut.Find("button").ClickAndWait();
         Assert.Contains("URL no permitida", cut.Find(".pe-alert-danger").TextContent);
 
-        cut.Find("input").Change(h.BaseUrl + "/");
-        cut.Find("button").Click();
+        cut.Find("input").ChangeAndWait(h.BaseUrl + "/");
+        cut.Find("button").ClickAndWait();
         Assert.Equal("Servidor guardado.", cut.Find(".pe-alert-success").TextContent);
         await h.LoginAsync("docente", "Docente123!");
         Assert.True(h.Get<AuthService>().IsAuthenticated);
 
         cut = h.Ctx.Render<Ajustes>();
-        cut.Find("button.pe-btn-outline").Click();
+        cut.Find("button.pe-btn-outline").ClickAndWait();
         cut.WaitForAssertion(() => Assert.EndsWith("/login", h.Nav.Uri));
         Assert.False(h.Get<AuthService>().IsAuthenticated);
     }
