@@ -6,7 +6,7 @@ namespace telmerix.Services;
 /// Notificaciones push (FCM): registra el token del dispositivo al iniciar sesión y lleva
 /// la ruta de una notificación tocada a <see cref="DeepLinkService"/>.
 /// </summary>
-public class PushNotificationService
+public class PushNotificationService : IDisposable
 {
     private readonly ZenvaRioApi _api;
     private readonly AuthService _auth;
@@ -27,7 +27,7 @@ public class PushNotificationService
         if (!_initialized)
         {
             _initialized = true;
-            _auth.AuthChanged += () => _ = RegistrarAsync();
+            _auth.AuthChanged += OnAuthChanged;
             _messaging.NotificationTapped += OnNotificationTapped;
         }
         await RegistrarAsync();
@@ -59,6 +59,14 @@ public class PushNotificationService
             _registradoConToken = null;
         }
     }
+
+    public void Dispose()
+    {
+        _auth.AuthChanged -= OnAuthChanged;
+        _messaging.NotificationTapped -= OnNotificationTapped;
+    }
+
+    private void OnAuthChanged() => _ = RegistrarAsync();
 
     private void OnNotificationTapped(object? sender, FCMNotificationTappedEventArgs e)
     {

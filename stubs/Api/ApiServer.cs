@@ -56,7 +56,7 @@ public static class ApiServer
         MaterialEndpoints.Map(api);
         EvaluacionEndpoints.Map(api);
         PerfilEndpoints.Map(api);
-        Notificaciones.Map(api);
+        NotificacionEndpoints.Map(api);
         return app;
     }
 

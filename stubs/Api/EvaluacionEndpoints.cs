@@ -35,7 +35,7 @@ public static class EvaluacionEndpoints
             var curso = MaterialEndpoints.CursoDe(s, m.Id);
             if (e.Activa)
                 foreach (var i in s.Inscripciones.Where(i => i.CursoId == curso.Id))
-                    Notificaciones.Crear(s, i.EstudianteId, "evaluacion_nueva", "Nueva evaluación",
+                    NotificacionEndpoints.Crear(s, i.EstudianteId, "evaluacion_nueva", "Nueva evaluación",
                         $"Hay una nueva evaluación en {curso.Nombre}: {e.Titulo}.", $"/evaluaciones/{e.Id}");
             return Results.Created($"/api/v1/evaluaciones/{e.Id}", Detalle(e, conRespuestas: true));
         });
@@ -106,10 +106,10 @@ public static class EvaluacionEndpoints
             intento.Fin = DateTime.UtcNow;
             var estudiante = s.Usuarios.First(x => x.Id == intento.EstudianteId);
             if (intento.Porcentaje < UmbralRiesgo)
-                Notificaciones.Crear(s, curso.DocenteId, "rendimiento_bajo", "Rendimiento bajo",
+                NotificacionEndpoints.Crear(s, curso.DocenteId, "rendimiento_bajo", "Rendimiento bajo",
                     $"{estudiante.NombreCompleto} obtuvo {intento.Porcentaje:0}% en {e.Titulo} ({curso.Nombre}).", "/calificaciones");
             if (!eraApto && CursoEndpoints.Apto(s, curso, estudiante.Id))
-                Notificaciones.Crear(s, estudiante.Id, "certificado_disponible", "Certificado disponible",
+                NotificacionEndpoints.Crear(s, estudiante.Id, "certificado_disponible", "Certificado disponible",
                     $"Ya puedes descargar tu certificado de {curso.Nombre}.", $"/cursos/{curso.Id}");
             return new { intento.Aprobado, intento.Porcentaje, intento.PuntajeObtenido, intento.PuntajeMaximo };
         });

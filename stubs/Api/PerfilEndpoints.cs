@@ -156,7 +156,7 @@ public static class PerfilEndpoints
             if (u != null && sol.Estado == "aprobada")
                 u.RolId = s.Roles.First(r => r.Nombre == "docente").Id;
             if (u != null)
-                Notificaciones.Crear(s, u.Id, "solicitud_docente", "Solicitud docente revisada",
+                NotificacionEndpoints.Crear(s, u.Id, "solicitud_docente", "Solicitud docente revisada",
                     $"Tu solicitud para ser docente fue {sol.Estado}." + (string.IsNullOrWhiteSpace(sol.Observaciones) ? "" : " " + sol.Observaciones),
                     "/perfil/solicitud-docente");
             return Detalle(s, sol);

@@ -36,7 +36,26 @@ namespace Plugin.Firebase.CloudMessaging
         {
             private const string TokenKey = "fcm_token";
 
-            public event EventHandler<FCMNotificationTappedEventArgs>? NotificationTapped;
+            private readonly List<IDictionary<string, string>> _pendientes = new();
+            private EventHandler<FCMNotificationTappedEventArgs>? _tapped;
+
+            /// <summary>A tap raised before the app listens (the launch intent) is delivered when it starts listening.</summary>
+            public event EventHandler<FCMNotificationTappedEventArgs>? NotificationTapped
+            {
+                add
+                {
+                    _tapped += value;
+                    List<IDictionary<string, string>> pendientes;
+                    lock (_pendientes)
+                    {
+                        pendientes = [.. _pendientes];
+                        _pendientes.Clear();
+                    }
+                    foreach (var data in pendientes)
+                        value?.Invoke(this, new FCMNotificationTappedEventArgs(new FCMNotification(data)));
+                }
+                remove => _tapped -= value;
+            }
 
             public Task<string> GetTokenAsync()
             {
@@ -50,7 +69,12 @@ namespace Plugin.Firebase.CloudMessaging
             }
 
             public void Tap(IDictionary<string, string> data)
-                => NotificationTapped?.Invoke(this, new FCMNotificationTappedEventArgs(new FCMNotification(data)));
+            {
+                if (_tapped == null)
+                    lock (_pendientes) _pendientes.Add(data);
+                else
+                    _tapped.Invoke(this, new FCMNotificationTappedEventArgs(new FCMNotification(data)));
+            }
         }
     }
 }

@@ -50,6 +50,7 @@ public sealed class AppHarness : IAsyncDisposable
     /// <summary>A new start of the app on the same device (its storage stays).</summary>
     public void Restart()
     {
+        (Maui?.Services as IDisposable)?.Dispose();
         Maui = telmerix.MauiProgram.CreateMauiApp();
         BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         Ctx = new BunitContext();
@@ -102,6 +103,7 @@ public sealed class AppHarness : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         foreach (var c in _contexts) await c.DisposeAsync();
+        (Maui.Services as IDisposable)?.Dispose();
         await Server.DisposeAsync();
         Environment.SetEnvironmentVariable("ZENVARIO_DEVICE_DIR", null);
         try { Directory.Delete(Dir, true); } catch (IOException) { }

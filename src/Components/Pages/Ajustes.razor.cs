@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using telmerix.Components.Shared;
+using telmerix.Models;
 using telmerix.Services;
 
 namespace telmerix.Components.Pages;
@@ -13,12 +14,20 @@ public class Ajustes : ComponentBase
     [Inject] private AuthService Auth { get; set; } = default!;
     [Inject] private PushNotificationService Push { get; set; } = default!;
     [Inject] private NavigationManager Nav { get; set; } = default!;
+    [Inject] private ZenvaRioApi Api { get; set; } = default!;
 
     private string baseUrl = "";
+    private PreferenciasPushDto? prefs;
     private string? error;
     private string? mensaje;
 
-    protected override void OnInitialized() => baseUrl = Settings.BaseUrl;
+    protected override async Task OnInitializedAsync()
+    {
+        baseUrl = Settings.BaseUrl;
+        if (!Auth.IsAuthenticated) return;
+        try { prefs = await Api.ObtenerPreferenciasPushAsync(); }
+        catch (ApiException ex) { error = ex.Message; }
+    }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -58,6 +67,24 @@ public class Ajustes : ComponentBase
             content.AddComponentParameter(23, "Message", error);
             content.CloseComponent();
 
+            if (Auth.IsAuthenticated && prefs != null)
+            {
+                content.OpenElement(30, "div");
+                content.AddAttribute(31, "class", "pe-glass-card mb-3 pe-preferencias");
+                content.AddMarkupContent(32, "<h2 class=\"h6 text-muted mb-2\">Notificaciones push</h2>");
+                Interruptor(content, 33, "Nueva evaluación", prefs.EvaluacionNueva, v => prefs.EvaluacionNueva = v);
+                Interruptor(content, 34, "Certificado disponible", prefs.CertificadoDisponible, v => prefs.CertificadoDisponible = v);
+                Interruptor(content, 35, "Rendimiento bajo", prefs.RendimientoBajo, v => prefs.RendimientoBajo = v);
+                Interruptor(content, 36, "Respuestas de la IA", prefs.IaRespuesta, v => prefs.IaRespuesta = v);
+                content.OpenElement(37, "button");
+                content.AddAttribute(38, "type", "button");
+                content.AddAttribute(39, "class", "btn pe-btn-primary btn-sm mt-2");
+                content.AddAttribute(40, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, GuardarPreferencias));
+                content.AddContent(41, "Guardar preferencias");
+                content.CloseElement();
+                content.CloseElement();
+            }
+
             if (Auth.IsAuthenticated)
             {
                 content.OpenElement(24, "button");
@@ -74,6 +101,37 @@ public class Ajustes : ComponentBase
             content.CloseElement();
         }));
         builder.CloseComponent();
+    }
+
+    private void Interruptor(RenderTreeBuilder b, int seq, string etiqueta, bool valor, Action<bool> asignar)
+    {
+        b.OpenRegion(seq);
+        b.OpenElement(0, "label");
+        b.AddAttribute(1, "class", "form-check form-switch");
+        b.OpenElement(2, "input");
+        b.AddAttribute(3, "type", "checkbox");
+        b.AddAttribute(4, "class", "form-check-input");
+        b.AddAttribute(5, "checked", valor);
+        b.AddAttribute(6, "onchange", EventCallback.Factory.CreateBinder(this, asignar, valor));
+        b.CloseElement();
+        b.AddContent(7, etiqueta);
+        b.CloseElement();
+        b.CloseRegion();
+    }
+
+    private async Task GuardarPreferencias()
+    {
+        error = null;
+        mensaje = null;
+        try
+        {
+            prefs = await Api.ActualizarPreferenciasPushAsync(prefs!);
+            mensaje = "Preferencias guardadas.";
+        }
+        catch (ApiException ex)
+        {
+            error = ex.Message;
+        }
     }
 
     private void GuardarServidor()

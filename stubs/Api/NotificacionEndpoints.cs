@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace ZenvaRio.Api;
 
-public static class Notificaciones
+public static class NotificacionEndpoints
 {
     public record DispositivoBody(string? TokenFcm, string? Plataforma);
     public record PreferenciasBody(bool? EvaluacionNueva, bool? CertificadoDisponible, bool? RendimientoBajo, bool? IaRespuesta);
