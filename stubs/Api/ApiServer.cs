@@ -57,6 +57,7 @@ public static class ApiServer
         EvaluacionEndpoints.Map(api);
         PerfilEndpoints.Map(api);
         NotificacionEndpoints.Map(api);
+        AdminEndpoints.Map(api, builder.Configuration["ZENVARIO_LAN_FILE"] ?? "red-local.json");
         return app;
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for ZenvaRio Web: /auth/*, /legal/{slug} and the admin panel's user list.
+// Stand-in for ZenvaRio Web: /auth/*, /legal/{slug}.
 namespace ZenvaRio.Api;
 
 public static class AuthEndpoints
@@ -87,12 +87,6 @@ public static class AuthEndpoints
 
         api.MapGet("/legal/{slug}", (string slug, Store s) =>
             s.Legal.FirstOrDefault(d => d.Slug == slug) ?? throw ApiServer.NotFound("Documento"));
-
-        api.MapGet("/usuarios", (HttpContext ctx, Store s) =>
-        {
-            ctx.User("usuarios:leer");
-            return s.Usuarios.Select(s.UsuarioAdmin);
-        });
     }
 
     private static void EnviarVerificacion(Store s, Usuario u)

@@ -113,6 +113,21 @@ public class PreferenciasPush
 /// <summary>A push message handed to the push service for one device token.</summary>
 public record PushEnviado(string TokenFcm, string Titulo, string Mensaje, string? Ruta);
 
+public record Permiso(int Id, string Codigo, string Modulo, string Descripcion);
+
+public class ConfigCorreo
+{
+    public string SmtpHost { get; set; } = "";
+    public int SmtpPort { get; set; } = 587;
+    public string SmtpEncryption { get; set; } = "tls";
+    public string? SmtpUser { get; set; }
+    public string? SmtpPassword { get; set; }
+    public string EmailFromAddress { get; set; } = "";
+    public string EmailFromName { get; set; } = "ZenvaRio";
+    public string? EmailPropietario { get; set; }
+    public bool Activo { get; set; }
+}
+
 public record Inscripcion(int CursoId, int EstudianteId, DateTime Fecha);
 
 public class Evaluacion
@@ -189,6 +204,8 @@ public class Store
             Permisos = ["usuarios:leer", "usuarios:crear", "usuarios:editar", "usuarios:eliminar", "roles:leer",
                 "permisos:leer", "sistema:configurar", "docente:validar:leer", "docente:validar:revisar",
                 "ia:configurar", "cursos:leer"] });
+        foreach (var codigo in Roles.SelectMany(r => r.Permisos).Distinct().Order())
+            PermisosSistema.Add(new Permiso(PermisosSistema.Count + 1, codigo, codigo.Split(':', '.')[0], DescribirPermiso(codigo)));
         AddUsuario("admin", "Admin123!", "Ana", "Administradora", "admin@zenvario.local", 3);
         AddUsuario("docente", "Docente123!", "Diego", "Docente", "docente@zenvario.local", 2);
         AddUsuario("estudiante", "Estudiante123!", "Elena", "Estudiante", "estudiante@zenvario.local", 1);
@@ -217,12 +234,26 @@ public class Store
     public List<Notificacion> Notificaciones { get; } = new();
     public Dictionary<int, PreferenciasPush> Preferencias { get; } = new();
     public List<PushEnviado> Pushes { get; } = new();
+    public List<Permiso> PermisosSistema { get; } = new();
+    public ConfigCorreo Correo { get; } = new();
     private int _ultimoId;
 
     /// <summary>A new id for questions and options.</summary>
     public int NuevoId() => ++_ultimoId;
 
     public static int NextId<T>(List<T> list, Func<T, int> id) => list.Count == 0 ? 1 : list.Max(id) + 1;
+
+    private static string DescribirPermiso(string codigo)
+    {
+        var partes = codigo.Split(':', '.');
+        var accion = partes[^1] switch
+        {
+            "leer" => "Ver", "crear" => "Crear", "editar" => "Editar", "eliminar" => "Eliminar", "rendir" => "Rendir",
+            "configurar" => "Configurar", "revisar" => "Revisar", "generar" => "Generar", "usar" => "Usar", "chat" => "Usar el chat de",
+            _ => partes[^1]
+        };
+        return $"{accion} {string.Join(" ", partes[..^1])}";
+    }
 
     public static string Hash(string password) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
 

@@ -38,7 +38,7 @@ public sealed class AppHarness : IAsyncDisposable
     public static async Task<AppHarness> StartAsync()
     {
         var dir = Directory.CreateTempSubdirectory("zenvario-test-").FullName;
-        var server = ApiServer.Build(["--urls", "http://127.0.0.1:0", "--ZENVARIO_OUTBOX=" + Path.Combine(dir, "outbox")]);
+        var server = ApiServer.Build(["--urls", "http://127.0.0.1:0", "--ZENVARIO_OUTBOX=" + Path.Combine(dir, "outbox"), "--ZENVARIO_LAN_FILE=" + Path.Combine(dir, "red-local.json")]);
         await server.StartAsync();
         var h = new AppHarness(server, dir);
         Environment.SetEnvironmentVariable("ZENVARIO_DEVICE_DIR", h.DeviceDir);
