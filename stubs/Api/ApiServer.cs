@@ -57,6 +57,7 @@ public static class ApiServer
         EvaluacionEndpoints.Map(api);
         PerfilEndpoints.Map(api);
         NotificacionEndpoints.Map(api);
+        IaEndpoints.Map(api);
         AdminEndpoints.Map(api, builder.Configuration["ZENVARIO_LAN_FILE"] ?? "red-local.json");
         return app;
     }
@@ -74,5 +75,5 @@ public static class ApiServer
         return user;
     }
 
-    public static ApiError NotFound(string what) => new(404, what + " no encontrado.", "NO_ENCONTRADO");
+    public static ApiError NotFound(string what) => new(404, what + " inexistente.", "NO_ENCONTRADO");
 }

@@ -128,6 +128,28 @@ public class ConfigCorreo
     public bool Activo { get; set; }
 }
 
+public record MensajeChat(string Rol, string Contenido);
+
+public class Conversacion
+{
+    public int Id { get; set; }
+    public int UsuarioId { get; set; }
+    public string Titulo { get; set; } = "";
+    public DateTime Actualizada { get; set; } = DateTime.UtcNow;
+    public List<MensajeChat> Mensajes { get; } = new();
+}
+
+public record Analisis(int CursoId, int EstudianteId, string Diagnostico, string Debilidades, string TemasDificultad,
+    string Recomendaciones, DateTime Fecha);
+
+public class ConfigIa
+{
+    public string Proveedor { get; set; } = "openai";
+    public string Modelo { get; set; } = "gpt-4o-mini";
+    public bool Activo { get; set; } = true;
+    public string? ApiKey { get; set; }
+}
+
 public record Inscripcion(int CursoId, int EstudianteId, DateTime Fecha);
 
 public class Evaluacion
@@ -236,6 +258,9 @@ public class Store
     public List<PushEnviado> Pushes { get; } = new();
     public List<Permiso> PermisosSistema { get; } = new();
     public ConfigCorreo Correo { get; } = new();
+    public List<Conversacion> Conversaciones { get; } = new();
+    public List<Analisis> Analisis { get; } = new();
+    public ConfigIa Ia { get; } = new();
     private int _ultimoId;
 
     /// <summary>A new id for questions and options.</summary>

@@ -192,7 +192,7 @@ public class ChatIa : ComponentBase
 
     private void RenderPlan(RenderTreeBuilder b)
     {
-        if (planAcciones.Count == 0 || !puedeEjecutarPlan)
+        if (planAcciones.Count == 0 || (!puedeEjecutarPlan && resultadosPlan.Count == 0))
             return;
 
         b.OpenElement(69, "div");
@@ -207,7 +207,7 @@ public class ChatIa : ComponentBase
         b.OpenElement(77, "button");
         b.AddAttribute(78, "type", "button");
         b.AddAttribute(79, "class", "btn pe-btn-primary btn-sm w-100");
-        b.AddAttribute(80, "disabled", ejecutandoPlan);
+        b.AddAttribute(80, "disabled", ejecutandoPlan || !puedeEjecutarPlan);
         b.AddAttribute(81, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, EjecutarPlan));
         b.AddContent(82, ejecutandoPlan ? "Ejecutando…" : "Ejecutar plan en el LMS");
         b.CloseElement();
