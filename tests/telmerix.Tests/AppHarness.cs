@@ -98,6 +98,17 @@ public sealed class AppHarness : IAsyncDisposable
         Porcentaje = porcentaje, Aprobado = porcentaje >= (double)e.PuntajeAprobacion
     });
 
+    /// <summary>Retries an assertion on state that changes without a render (the app's background work).</summary>
+    public static void Eventually(Action assertion)
+    {
+        var limite = DateTime.UtcNow.AddSeconds(10);
+        while (true)
+        {
+            try { assertion(); return; }
+            catch (Xunit.Sdk.XunitException) when (DateTime.UtcNow < limite) { Thread.Sleep(50); }
+        }
+    }
+
     public string[] Mails() => Directory.Exists(Outbox) ? Directory.GetFiles(Outbox).Order().Select(File.ReadAllText).ToArray() : [];
 
     public async ValueTask DisposeAsync()

@@ -55,7 +55,7 @@ public class NotificationTests : IAsyncLifetime
         app.Find("input[autocomplete=username]").ChangeAndWait("estudiante");
         app.Find("input[type=password]").ChangeAndWait("Estudiante123!");
         app.Find("form").SubmitAndWait();
-        app.WaitForAssertion(() => Assert.Equal([token], h.Store.Dispositivos.GetValueOrDefault(3) ?? []));
+        AppHarness.Eventually(() => Assert.Equal([token], h.Store.Dispositivos.GetValueOrDefault(3) ?? []));
 
         var ajustes = h.Ctx.Render<Ajustes>();
         ajustes.WaitForAssertion(() => ajustes.Find("button.pe-btn-outline"));
