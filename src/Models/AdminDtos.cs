@@ -22,9 +22,6 @@ public class RolDto
 
 public class PermisoDto
 {
-    [JsonPropertyName("id")]
-    public int Id { get; set; }
-
     [JsonPropertyName("codigo")]
     public string Codigo { get; set; } = "";
 

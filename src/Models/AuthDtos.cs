@@ -7,17 +7,8 @@ public class UsuarioAuth
     [JsonPropertyName("id")]
     public int Id { get; set; }
 
-    [JsonPropertyName("username")]
-    public string Username { get; set; } = "";
-
     [JsonPropertyName("nombre")]
     public string Nombre { get; set; } = "";
-
-    [JsonPropertyName("apellido")]
-    public string Apellido { get; set; } = "";
-
-    [JsonPropertyName("email")]
-    public string Email { get; set; } = "";
 
     [JsonPropertyName("rol")]
     public string Rol { get; set; } = "";

@@ -195,8 +195,7 @@ namespace Microsoft.Maui.ApplicationModel
 
     public enum BrowserLaunchMode
     {
-        SystemPreferred,
-        External
+        SystemPreferred
     }
 
     public interface IBrowser
@@ -246,10 +245,7 @@ namespace Microsoft.Maui.Networking
 {
     public enum NetworkAccess
     {
-        Unknown,
         None,
-        Local,
-        ConstrainedInternet,
         Internet
     }
 
