@@ -33,28 +33,11 @@ public class PanelEstudiante : ComponentBase
         builder.AddMarkupContent(5, "<p class=\"pe-hero-sub\">Continúa tus cursos y evaluaciones.</p>");
         builder.OpenElement(6, "div");
         builder.AddAttribute(7, "class", "pe-hero-stats");
-        RenderMiniStat(builder, 8, Cursos.Count.ToString(), "Cursos");
-        RenderMiniStat(builder, 9, PromedioAvance.ToString("0") + "%", "Avance promedio");
-        RenderMiniStat(builder, 10, EvalCompletadas.ToString(), "Evaluaciones");
+        PanelDocente.RenderMiniStat(builder, 8, Cursos.Count.ToString(), "Cursos");
+        PanelDocente.RenderMiniStat(builder, 9, PromedioAvance.ToString("0") + "%", "Avance promedio");
+        PanelDocente.RenderMiniStat(builder, 10, EvalCompletadas.ToString(), "Evaluaciones");
         builder.CloseElement();
         builder.CloseElement();
-    }
-
-    private static void RenderMiniStat(RenderTreeBuilder builder, int sequence, string valor, string etiqueta)
-    {
-        builder.OpenRegion(sequence);
-        builder.OpenElement(0, "div");
-        builder.AddAttribute(1, "class", "pe-mini-stat");
-        builder.OpenElement(2, "div");
-        builder.AddAttribute(3, "class", "pe-mini-val");
-        builder.AddContent(4, valor);
-        builder.CloseElement();
-        builder.OpenElement(5, "div");
-        builder.AddAttribute(6, "class", "pe-mini-label");
-        builder.AddContent(7, etiqueta);
-        builder.CloseElement();
-        builder.CloseElement();
-        builder.CloseRegion();
     }
 
     private void RenderCursos(RenderTreeBuilder builder)

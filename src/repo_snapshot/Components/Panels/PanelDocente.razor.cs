@@ -52,7 +52,7 @@ public class PanelDocente : ComponentBase
         builder.CloseElement();
     }
 
-    private static void RenderMiniStat(RenderTreeBuilder builder, int sequence, string valor, string etiqueta, string claseValor = "pe-mini-val")
+    internal static void RenderMiniStat(RenderTreeBuilder builder, int sequence, string valor, string etiqueta, string claseValor = "pe-mini-val")
     {
         builder.OpenRegion(sequence);
         builder.OpenElement(0, "div");
