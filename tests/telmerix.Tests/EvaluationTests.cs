@@ -167,6 +167,17 @@ public class EvaluationTests : IAsyncLifetime
         var codigo = h.Store.Certificados.Single().Codigo;
         Assert.Contains(codigo, System.Text.Encoding.Latin1.GetString(pdf));
 
+        h.Nav.NavigateTo($"/cursos/{curso.Id}");
+        var app = h.Ctx.Render<telmerix.Components.Routes>();
+        app.WaitForAssertion(() => Boton(app, "Descargar certificado PDF"));
+        h.Get<ApiSettings>().SetBaseUrl("http://127.0.0.1:1");
+        Boton(app, "Descargar certificado PDF").ClickAndWait();
+        app.WaitForAssertion(() => Assert.Contains("Error inesperado", app.Markup));
+        h.Get<ApiSettings>().SetBaseUrl(h.BaseUrl);
+        Boton(app, "Reintentar").ClickAndWait();
+        app.WaitForAssertion(() => Boton(app, "Descargar certificado PDF"));
+        Assert.DoesNotContain("Error inesperado", app.Markup);
+
         await h.Get<AuthService>().LogoutAsync();
         h.Nav.NavigateTo($"/certificados/verificar/{codigo}");
         var valido = h.Ctx.Render<VerificarCertificado>(p => p.Add(x => x.Codigo, codigo));

@@ -61,6 +61,9 @@ public class MaterialTests : IAsyncLifetime
         pdf.Find("input").ChangeAndWait("Guía");
         pdf.Find("button.pe-btn-primary").ClickAndWait();
         Assert.Equal("Selecciona un PDF.", pdf.Find(".pe-alert").TextContent);
+        pdf.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(new byte[11 << 20], "grande.pdf", contentType: "application/pdf"));
+        pdf.Find("button.pe-btn-primary").ClickAndWait();
+        Assert.Equal("El PDF supera el límite de 10 MB.", pdf.Find(".pe-alert").TextContent);
         pdf.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary("%PDF-1.4 guía"u8.ToArray(), "guia.pdf", contentType: "application/pdf"));
         Guardar(pdf);
 

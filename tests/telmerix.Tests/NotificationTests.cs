@@ -43,6 +43,13 @@ public class NotificationTests : IAsyncLifetime
         Aviso("Nueva", 0);
         cut.FindAll("button").First(b => b.TextContent == "Actualizar").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Equal(["Nueva", "Reciente"], Titulos(cut)));
+
+        h.Store.Notificaciones.Clear();
+        cut.FindAll("button.pe-btn-primary")[0].ClickAndWait();
+        cut.WaitForAssertion(() => Assert.Equal("Notificación inexistente.", cut.Find(".pe-alert").TextContent));
+        cut.FindAll("button.pe-btn-ghost")[0].ClickAndWait();
+        cut.WaitForAssertion(() => Assert.Equal("Notificación inexistente.", cut.Find(".pe-alert").TextContent));
+        Assert.Equal(["Nueva", "Reciente"], Titulos(cut));
     }
 
     [Fact]
@@ -58,7 +65,7 @@ public class NotificationTests : IAsyncLifetime
         AppHarness.Eventually(() => Assert.Equal([token], h.Store.Dispositivos.GetValueOrDefault(3) ?? []));
 
         var ajustes = h.Ctx.Render<Ajustes>();
-        ajustes.WaitForAssertion(() => ajustes.Find("button.pe-btn-outline"));
+        ajustes.WaitForAssertion(() => ajustes.Find(".pe-preferencias"));
         ajustes.Find("button.pe-btn-outline").ClickAndWait();
         Assert.Empty(h.Store.Dispositivos[3]);
         Assert.EndsWith("/login", h.Nav.Uri);

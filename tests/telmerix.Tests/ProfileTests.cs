@@ -73,6 +73,11 @@ public class ProfileTests : IAsyncLifetime
         Boton(cut, "Quitar banner").ClickAndWait();
         cut.WaitForAssertion(() => Assert.Equal("Banner eliminado.", cut.Find(".pe-alert-success").TextContent));
         Assert.Equal((null, null), (Estudiante.Foto, Estudiante.Banner));
+        cut.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromBinary(new byte[6 << 20], "grande.png", contentType: "image/png"));
+        cut.WaitForAssertion(() => Assert.Equal("La imagen supera el límite de 5 MB.", cut.Find(".pe-alert-danger").TextContent));
+        cut.FindComponents<InputFile>()[1].UploadFiles(InputFileContent.CreateFromBinary(new byte[9 << 20], "grande.png", contentType: "image/png"));
+        cut.WaitForAssertion(() => Assert.Equal("La imagen supera el límite de 8 MB.", cut.Find(".pe-alert-danger").TextContent));
+        Assert.Equal((null, null), (Estudiante.Foto, Estudiante.Banner));
 
         Campo("Nuevo correo").ChangeAndWait("elena@nuevo.pe");
         Campo("Contraseña actual").ChangeAndWait("mala");

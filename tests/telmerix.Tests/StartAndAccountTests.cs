@@ -79,6 +79,13 @@ public class StartAndAccountTests : IAsyncLifetime
         Assert.True(auth.IsAuthenticated);
         Assert.Equal("Daniel", auth.Usuario!.Nombre);
 
+        h.Get<ApiSettings>().SetBaseUrl("http://127.0.0.1:1");
+        h.Restart();
+        auth = h.Get<AuthService>();
+        await auth.InitializeAsync();
+        Assert.True(auth.IsAuthenticated);
+
+        h.Get<ApiSettings>().SetBaseUrl(h.BaseUrl);
         h.Store.Tokens.Clear();
         h.Restart();
         auth = h.Get<AuthService>();
@@ -173,6 +180,7 @@ public class StartAndAccountTests : IAsyncLifetime
         Assert.True(h.Get<AuthService>().IsAuthenticated);
 
         cut = h.Ctx.Render<Ajustes>();
+        cut.WaitForAssertion(() => cut.Find(".pe-preferencias"));
         cut.Find("button.pe-btn-outline").ClickAndWait();
         cut.WaitForAssertion(() => Assert.EndsWith("/login", h.Nav.Uri));
         Assert.False(h.Get<AuthService>().IsAuthenticated);

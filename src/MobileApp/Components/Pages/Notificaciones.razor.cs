@@ -134,13 +134,29 @@ public class Notificaciones : ComponentBase
 
     private async Task Marcar(int id)
     {
-        await Api.MarcarNotificacionLeidaAsync(id, true);
+        try
+        {
+            await Api.MarcarNotificacionLeidaAsync(id, true);
+        }
+        catch (ApiException ex)
+        {
+            error = ex.Message;
+            return;
+        }
         await Cargar();
     }
 
     private async Task Eliminar(int id)
     {
-        await Api.EliminarNotificacionAsync(id);
+        try
+        {
+            await Api.EliminarNotificacionAsync(id);
+        }
+        catch (ApiException ex)
+        {
+            error = ex.Message;
+            return;
+        }
         await Cargar();
     }
 }

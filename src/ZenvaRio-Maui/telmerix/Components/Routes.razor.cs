@@ -18,6 +18,7 @@ public class Routes : ComponentBase, IDisposable
     [Inject] private AuthService Auth { get; set; } = null!;
 
     private bool _ready;
+    private ErrorBoundary? _boundary;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -66,6 +67,7 @@ public class Routes : ComponentBase, IDisposable
             errorBuilder.CloseElement();
             errorBuilder.CloseElement();
         }));
+        builder.AddComponentReferenceCapture(26, r => _boundary = (ErrorBoundary)r);
         builder.CloseComponent();
     }
 
@@ -101,6 +103,7 @@ public class Routes : ComponentBase, IDisposable
 
     private void Recuperar()
     {
+        _boundary?.Recover();
         Auth.NotifyAuthChanged();
     }
 }

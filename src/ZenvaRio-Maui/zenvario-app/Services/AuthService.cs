@@ -59,9 +59,13 @@ public class AuthService
             {
                 await RefreshMeAsync();
             }
-            catch
+            catch (HttpRequestException ex) when (ex.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
             {
                 await LogoutAsync();
+            }
+            catch
+            {
+                // sin red o fallo transitorio: se conserva la sesión guardada
             }
         }
     }

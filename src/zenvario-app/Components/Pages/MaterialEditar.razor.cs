@@ -343,6 +343,10 @@ public class MaterialEditar : ComponentBase
         {
             error = ex.Message;
         }
+        catch (IOException)
+        {
+            error = "El PDF supera el límite de 10 MB.";
+        }
         finally
         {
             guardando = false;

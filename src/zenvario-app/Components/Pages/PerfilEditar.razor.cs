@@ -333,6 +333,10 @@ public class PerfilEditar : ComponentBase
         {
             error = ex.Message;
         }
+        catch (IOException)
+        {
+            error = "La imagen supera el límite de 5 MB.";
+        }
         finally
         {
             guardandoPerfil = false;
@@ -356,6 +360,10 @@ public class PerfilEditar : ComponentBase
         catch (ApiException ex)
         {
             error = ex.Message;
+        }
+        catch (IOException)
+        {
+            error = "La imagen supera el límite de 8 MB.";
         }
         finally
         {
