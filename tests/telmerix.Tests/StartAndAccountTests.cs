@@ -66,6 +66,10 @@ public class StartAndAccountTests : IAsyncLifetime
         cut.WaitForAssertion(() => Assert.Equal("Usuario o contraseña incorrectos.", cut.Find(".pe-alert").TextContent));
         Assert.EndsWith("/login", h.Nav.Uri);
         Assert.False(h.Get<AuthService>().IsAuthenticated);
+
+        h.Get<ApiSettings>().SetBaseUrl("http://127.0.0.1:1");
+        Fill(cut, "docente", "Docente123!");
+        cut.WaitForAssertion(() => Assert.Equal("No se pudo conectar con el servidor.", cut.Find(".pe-alert").TextContent));
     }
 
     [Fact]

@@ -77,7 +77,7 @@ public class AuthService
         using var content = JsonContent.Create(new { username, password });
         using var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
         MobileApiHeaders.Apply(req);
-        using var response = await _http.SendAsync(req);
+        using var response = await SendAsync(req);
         var body = await response.Content.ReadAsStringAsync();
 
         if (!response.IsSuccessStatusCode)
@@ -145,7 +145,7 @@ public class AuthService
         using var content = JsonContent.Create(datos);
         using var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
         MobileApiHeaders.Apply(req);
-        using var response = await _http.SendAsync(req);
+        using var response = await SendAsync(req);
         var body = await response.Content.ReadAsStringAsync();
 
         if (!response.IsSuccessStatusCode)
@@ -164,7 +164,7 @@ public class AuthService
         using var content = JsonContent.Create(new { email });
         using var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
         MobileApiHeaders.Apply(req);
-        using var response = await _http.SendAsync(req);
+        using var response = await SendAsync(req);
         var body = await response.Content.ReadAsStringAsync();
 
         if (!response.IsSuccessStatusCode)
@@ -182,7 +182,7 @@ public class AuthService
         using var content = JsonContent.Create(new { token, password });
         using var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
         MobileApiHeaders.Apply(req);
-        using var response = await _http.SendAsync(req);
+        using var response = await SendAsync(req);
         var body = await response.Content.ReadAsStringAsync();
 
         if (!response.IsSuccessStatusCode)
@@ -211,7 +211,7 @@ public class AuthService
         using var content = JsonContent.Create(new { email });
         using var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
         MobileApiHeaders.Apply(req);
-        using var response = await _http.SendAsync(req);
+        using var response = await SendAsync(req);
         var body = await response.Content.ReadAsStringAsync();
 
         if (!response.IsSuccessStatusCode)
@@ -242,6 +242,18 @@ public class AuthService
     {
         if (Token != null) await SecureStorage.SetAsync(TokenKey, Token);
         if (Usuario != null) await SecureStorage.SetAsync(UserKey, JsonSerializer.Serialize(Usuario));
+    }
+
+    private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage req)
+    {
+        try
+        {
+            return await _http.SendAsync(req);
+        }
+        catch (HttpRequestException)
+        {
+            throw new ApiException("No se pudo conectar con el servidor.", 0, "SIN_RED");
+        }
     }
 
     private static void EnsureNetwork()
