@@ -193,9 +193,9 @@ public class FileDownloadService
     }
 
     private bool RequiresAuth(string url) =>
-        pathOrUrlStartsWithApi(url) || url.StartsWith(_settings.BaseUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
+        IsApiUrl(url) || url.StartsWith(_settings.BaseUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
 
-    private static bool pathOrUrlStartsWithApi(string url) =>
+    private static bool IsApiUrl(string url) =>
         url.Contains("/api/v1/", StringComparison.OrdinalIgnoreCase);
 
     private string? ResolveUrl(string? pathOrUrl)

@@ -1,5 +1,8 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
+using telmerix.Components.Shared;
 using telmerix.Models;
 using telmerix.Services;
 
@@ -10,125 +13,125 @@ public class MaterialViewer : ComponentBase
 
     [Parameter] public MaterialDto? Material { get; set; }
 
-    protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         if (Material == null)
         {
-            __builder.OpenComponent<global::telmerix.Components.Shared.PeAlert>(0);
-            __builder.AddComponentParameter(1, "Message", "Material no disponible.");
-            __builder.CloseComponent();
+            builder.OpenComponent<PeAlert>(0);
+            builder.AddComponentParameter(1, "Message", "Material no disponible.");
+            builder.CloseComponent();
             return;
         }
 
-        __builder.OpenElement(2, "div");
-        __builder.AddAttribute(3, "class", "pe-material-viewer");
-        __builder.OpenElement(4, "div");
-        __builder.AddAttribute(5, "class", "pe-material-viewer-head");
-        __builder.OpenElement(6, "span");
-        __builder.AddAttribute(7, "class", "pe-material-badge pe-badge-" + Material.Tipo);
-        __builder.OpenElement(8, "i");
-        __builder.AddAttribute(9, "class", "bi bi-" + (global::telmerix.Services.MaterialHelpers.IconoTipo(Material)));
-        __builder.CloseElement();
+        builder.OpenElement(2, "div");
+        builder.AddAttribute(3, "class", "pe-material-viewer");
+        builder.OpenElement(4, "div");
+        builder.AddAttribute(5, "class", "pe-material-viewer-head");
+        builder.OpenElement(6, "span");
+        builder.AddAttribute(7, "class", "pe-material-badge pe-badge-" + Material.Tipo);
+        builder.OpenElement(8, "i");
+        builder.AddAttribute(9, "class", "bi bi-" + MaterialHelpers.IconoTipo(Material));
+        builder.CloseElement();
 
-        __builder.AddMarkupContent(10, "\r\n                ");
-        __builder.AddContent(11, global::telmerix.Services.MaterialHelpers.EtiquetaTipo(Material));
-        __builder.CloseElement();
+        builder.AddMarkupContent(10, "\r\n                ");
+        builder.AddContent(11, MaterialHelpers.EtiquetaTipo(Material));
+        builder.CloseElement();
 
         if (Material.Obligatorio)
         {
-            __builder.AddMarkupContent(12, "<span class=\"pe-badge-obligatorio\">Obligatorio</span>");
+            builder.AddMarkupContent(12, "<span class=\"pe-badge-obligatorio\">Obligatorio</span>");
         }
-        __builder.CloseElement();
+        builder.CloseElement();
 
         if (!string.IsNullOrWhiteSpace(Material.Descripcion))
         {
-            __builder.OpenElement(13, "p");
-            __builder.AddAttribute(14, "class", "pe-material-desc");
-            __builder.AddContent(15, Material.Descripcion);
-            __builder.CloseElement();
+            builder.OpenElement(13, "p");
+            builder.AddAttribute(14, "class", "pe-material-desc");
+            builder.AddContent(15, Material.Descripcion);
+            builder.CloseElement();
         }
 
         switch (Material.Tipo)
         {
             case "texto":
-                if (global::telmerix.Services.MaterialHelpers.EsInfografia(Material))
+                if (MaterialHelpers.EsInfografia(Material))
                 {
-                    __builder.OpenComponent<PeHtmlViewer>(16);
-                    __builder.AddComponentParameter(17, "Html", Material.ContenidoTexto ?? "");
-                    __builder.AddComponentParameter(18, "EsInfografia", true);
-                    __builder.CloseComponent();
+                    builder.OpenComponent<PeHtmlViewer>(16);
+                    builder.AddComponentParameter(17, "Html", Material.ContenidoTexto ?? "");
+                    builder.AddComponentParameter(18, "EsInfografia", true);
+                    builder.CloseComponent();
                 }
                 else
                 {
-                    __builder.OpenComponent<PeHtmlViewer>(19);
-                    __builder.AddComponentParameter(20, "Html", Material.ContenidoTexto ?? "");
-                    __builder.CloseComponent();
+                    builder.OpenComponent<PeHtmlViewer>(19);
+                    builder.AddComponentParameter(20, "Html", Material.ContenidoTexto ?? "");
+                    builder.CloseComponent();
                 }
 
                 break;
             case "video":
-                __builder.OpenComponent<VideoPlayer>(21);
-                __builder.AddComponentParameter(22, "EnlaceExterno", Material.EnlaceExterno);
-                __builder.AddComponentParameter(23, "ArchivoUrl", Material.ArchivoUrl);
-                __builder.AddComponentParameter(24, "MaterialId", Material.Id);
-                __builder.AddComponentParameter(25, "Titulo", Material.Titulo);
-                __builder.CloseComponent();
+                builder.OpenComponent<VideoPlayer>(21);
+                builder.AddComponentParameter(22, "EnlaceExterno", Material.EnlaceExterno);
+                builder.AddComponentParameter(23, "ArchivoUrl", Material.ArchivoUrl);
+                builder.AddComponentParameter(24, "MaterialId", Material.Id);
+                builder.AddComponentParameter(25, "Titulo", Material.Titulo);
+                builder.CloseComponent();
                 break;
             case "pdf":
-                __builder.OpenComponent<PdfViewer>(26);
-                __builder.AddComponentParameter(27, "ArchivoUrl", Material.ArchivoUrl);
-                __builder.AddComponentParameter(28, "MaterialId", Material.Id);
-                __builder.AddComponentParameter(29, "Titulo", Material.Titulo);
-                __builder.CloseComponent();
+                builder.OpenComponent<PdfViewer>(26);
+                builder.AddComponentParameter(27, "ArchivoUrl", Material.ArchivoUrl);
+                builder.AddComponentParameter(28, "MaterialId", Material.Id);
+                builder.AddComponentParameter(29, "Titulo", Material.Titulo);
+                builder.CloseComponent();
                 break;
             case "enlace":
-                __builder.OpenElement(30, "div");
-                __builder.AddAttribute(31, "class", "pe-enlace-card");
-                __builder.OpenElement(32, "p");
-                __builder.AddAttribute(33, "class", "small text-muted mb-2");
-                __builder.AddContent(34, Material.EnlaceExterno);
-                __builder.CloseElement();
+                builder.OpenElement(30, "div");
+                builder.AddAttribute(31, "class", "pe-enlace-card");
+                builder.OpenElement(32, "p");
+                builder.AddAttribute(33, "class", "small text-muted mb-2");
+                builder.AddContent(34, Material.EnlaceExterno);
+                builder.CloseElement();
 
-                __builder.AddMarkupContent(35, "\r\n                    ");
-                __builder.OpenElement(36, "button");
-                __builder.AddAttribute(37, "type", "button");
-                __builder.AddAttribute(38, "class", "btn pe-btn-primary btn-sm");
-                __builder.AddAttribute(39, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, AbrirEnlace));
-                __builder.AddMarkupContent(40, "<i class=\"bi bi-box-arrow-up-right\"></i> Abrir enlace\r\n                    ");
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.AddMarkupContent(35, "\r\n                    ");
+                builder.OpenElement(36, "button");
+                builder.AddAttribute(37, "type", "button");
+                builder.AddAttribute(38, "class", "btn pe-btn-primary btn-sm");
+                builder.AddAttribute(39, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, AbrirEnlace));
+                builder.AddMarkupContent(40, "<i class=\"bi bi-box-arrow-up-right\"></i> Abrir enlace\r\n                    ");
+                builder.CloseElement();
+                builder.CloseElement();
                 break;
             default:
                 if (!string.IsNullOrEmpty(Material.EnlaceExterno))
                 {
-                    __builder.OpenElement(41, "div");
-                    __builder.AddAttribute(42, "class", "pe-enlace-card");
-                    __builder.OpenElement(43, "button");
-                    __builder.AddAttribute(44, "type", "button");
-                    __builder.AddAttribute(45, "class", "btn pe-btn-outline btn-sm");
-                    __builder.AddAttribute(46, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, AbrirEnlace));
-                    __builder.AddMarkupContent(47, "\r\n                            Abrir recurso externo\r\n                        ");
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.OpenElement(41, "div");
+                    builder.AddAttribute(42, "class", "pe-enlace-card");
+                    builder.OpenElement(43, "button");
+                    builder.AddAttribute(44, "type", "button");
+                    builder.AddAttribute(45, "class", "btn pe-btn-outline btn-sm");
+                    builder.AddAttribute(46, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, AbrirEnlace));
+                    builder.AddMarkupContent(47, "\r\n                            Abrir recurso externo\r\n                        ");
+                    builder.CloseElement();
+                    builder.CloseElement();
                 }
                 else if (!string.IsNullOrEmpty(Material.ArchivoUrl))
                 {
-                    __builder.OpenComponent<PdfViewer>(48);
-                    __builder.AddComponentParameter(49, "ArchivoUrl", Material.ArchivoUrl);
-                    __builder.AddComponentParameter(50, "MaterialId", Material.Id);
-                    __builder.AddComponentParameter(51, "Titulo", Material.Titulo);
-                    __builder.CloseComponent();
+                    builder.OpenComponent<PdfViewer>(48);
+                    builder.AddComponentParameter(49, "ArchivoUrl", Material.ArchivoUrl);
+                    builder.AddComponentParameter(50, "MaterialId", Material.Id);
+                    builder.AddComponentParameter(51, "Titulo", Material.Titulo);
+                    builder.CloseComponent();
                 }
                 else
                 {
-                    __builder.OpenComponent<global::telmerix.Components.Shared.PeAlert>(52);
-                    __builder.AddComponentParameter(53, "Message", "Este material no tiene contenido visible.");
-                    __builder.CloseComponent();
+                    builder.OpenComponent<PeAlert>(52);
+                    builder.AddComponentParameter(53, "Message", "Este material no tiene contenido visible.");
+                    builder.CloseComponent();
                 }
 
                 break;
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
     private async Task AbrirEnlace()
@@ -137,7 +140,7 @@ public class MaterialViewer : ComponentBase
             return;
         try
         {
-            await global::Microsoft.Maui.ApplicationModel.BrowserExtensions.OpenAsync(global::Microsoft.Maui.ApplicationModel.Browser.Default, Material.EnlaceExterno, global::Microsoft.Maui.ApplicationModel.BrowserLaunchMode.SystemPreferred);
+            await Browser.Default.OpenAsync(Material.EnlaceExterno, BrowserLaunchMode.SystemPreferred);
         }
         catch
         {

@@ -1,5 +1,7 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using telmerix.Components.Shared;
 using telmerix.Models;
 using telmerix.Services;
 
@@ -48,32 +50,32 @@ public class PdfViewer : ComponentBase
 
     private string? pdfDataUrl;
 
-    protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         if (loading)
         {
-            __builder.OpenComponent<global::telmerix.Components.Shared.PeLoading>(0);
-            __builder.AddComponentParameter(1, "Text", "Cargando PDF…");
-            __builder.CloseComponent();
+            builder.OpenComponent<PeLoading>(0);
+            builder.AddComponentParameter(1, "Text", "Cargando PDF…");
+            builder.CloseComponent();
             return;
         }
         if (!string.IsNullOrEmpty(error))
         {
-            __builder.OpenComponent<global::telmerix.Components.Shared.PeAlert>(2);
-            __builder.AddComponentParameter(3, "Message", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>((error)));
-            __builder.CloseComponent();
+            builder.OpenComponent<PeAlert>(2);
+            builder.AddComponentParameter(3, "Message", error);
+            builder.CloseComponent();
             return;
         }
         if (!string.IsNullOrEmpty(pdfDataUrl))
         {
-            __builder.OpenElement(4, "div");
-            __builder.AddAttribute(5, "class", "pe-pdf-viewer-wrap");
-            __builder.OpenElement(6, "iframe");
-            __builder.AddAttribute(7, "src", pdfDataUrl);
-            __builder.AddAttribute(8, "class", "pe-pdf-frame");
-            __builder.AddAttribute(9, "title", Titulo);
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.OpenElement(4, "div");
+            builder.AddAttribute(5, "class", "pe-pdf-viewer-wrap");
+            builder.OpenElement(6, "iframe");
+            builder.AddAttribute(7, "src", pdfDataUrl);
+            builder.AddAttribute(8, "class", "pe-pdf-frame");
+            builder.AddAttribute(9, "title", Titulo);
+            builder.CloseElement();
+            builder.CloseElement();
         }
     }
 }

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 
 namespace telmerix.Components.Aula;
 
@@ -11,11 +12,11 @@ public class PeHtmlViewer : ComponentBase
 
     private string CssClass =>
         EsInfografia ? "pe-html-viewer pe-infografia-wrap" : "pe-html-viewer pe-material-texto";
-    protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", CssClass);
-        __builder.AddContent(2, (MarkupString)Html);
-        __builder.CloseElement();
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", CssClass);
+        builder.AddContent(2, (MarkupString)Html);
+        builder.CloseElement();
     }
 }
