@@ -5,8 +5,7 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using telmerix;
-using telmerix.Components;
+using telmerix.Components.Layout;
 
 namespace telmerix.Components;
 
@@ -37,13 +36,13 @@ public class Routes : ComponentBase, IDisposable
             {
                 viewBuilder.OpenComponent<RouteView>(6);
                 viewBuilder.AddComponentParameter(7, "RouteData", routeData);
-                viewBuilder.AddComponentParameter(8, "DefaultLayout", typeof(telmerix.Components.Layout.MainLayout));
+                viewBuilder.AddComponentParameter(8, "DefaultLayout", typeof(MainLayout));
                 viewBuilder.CloseComponent();
             }));
             routerBuilder.AddAttribute(9, "NotFound", (RenderFragment)(layoutBuilder =>
             {
                 layoutBuilder.OpenComponent<LayoutView>(10);
-                layoutBuilder.AddComponentParameter(11, "Layout", typeof(telmerix.Components.Layout.AuthLayout));
+                layoutBuilder.AddComponentParameter(11, "Layout", typeof(AuthLayout));
                 layoutBuilder.AddAttribute(12, "ChildContent", (RenderFragment)(contentBuilder =>
                     contentBuilder.AddMarkupContent(13, "<p class=\"text-center\">Página no encontrada.</p>")));
                 layoutBuilder.CloseComponent();
