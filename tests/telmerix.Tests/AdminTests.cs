@@ -105,8 +105,13 @@ public class AdminTests : IAsyncLifetime
         var cut = h.Ctx.Render<AdminPermisos>();
         cut.WaitForAssertion(() => Assert.Equal(h.Store.PermisosSistema.Count, cut.FindAll(".pe-permiso").Count));
         Assert.Contains("ia", cut.FindAll("option").Select(o => o.TextContent));
+        h.Get<ApiSettings>().SetBaseUrl("http://127.0.0.1:1");
+        cut.Find("select").ChangeAndWait("ia");
+        cut.WaitForAssertion(() => Assert.Equal("No se pudo conectar con el servidor.", cut.Find(".pe-alert").TextContent));
+        h.Get<ApiSettings>().SetBaseUrl(h.BaseUrl);
         cut.Find("select").ChangeAndWait("usuarios");
         cut.WaitForAssertion(() => Assert.Equal(["usuarios:crear", "usuarios:editar", "usuarios:eliminar", "usuarios:leer"], cut.FindAll(".pe-permiso code").Select(c => c.TextContent)));
+        Assert.Empty(cut.FindAll(".pe-alert"));
     }
 
     [Fact]

@@ -66,6 +66,12 @@ public class AiTests : IAsyncLifetime
         Assert.Equal("Conversación inexistente.", cut.Find(".pe-alert").TextContent);
         Assert.Equal("¿Y las raíces?", cut.Find("textarea").GetAttribute("value"));
         Assert.Equal(4, cut.FindAll(".pe-chat-bubble").Count);
+
+        await h.LoginAsync("admin", "Admin123!");
+        h.Get<ApiSettings>().SetBaseUrl("http://127.0.0.1:1");
+        var sinRed = h.Ctx.Render<ChatIa>();
+        sinRed.WaitForAssertion(() => Assert.Equal("No se pudo conectar con el servidor.", sinRed.Find(".pe-alert").TextContent));
+        Assert.DoesNotContain("No tienes permiso", sinRed.Markup);
     }
 
     [Fact]
@@ -110,11 +116,19 @@ public class AiTests : IAsyncLifetime
         Assert.Contains("¿Qué liberan las plantas?", detalle);
         Assert.Contains("Repasa el módulo «Plantas» («La fotosíntesis»)", detalle);
         Boton(cut, "Generar todos los análisis").ClickAndWait();
+        h.Get<ApiSettings>().SetBaseUrl("http://127.0.0.1:1");
+        Boton(cut, "Ver análisis").ClickAndWait();
+        Assert.Equal("No se pudo conectar con el servidor.", cut.Find(".pe-alert").TextContent);
+        Assert.Single(cut.FindAll(".pe-alert"));
+        h.Get<ApiSettings>().SetBaseUrl(h.BaseUrl);
         Boton(cut, "Ver análisis").ClickAndWait();
         Assert.NotNull(cut.Find(".pe-analisis-detalle"));
         cut.Find(".pe-analisis-detalle button").ClickAndWait();
         var pdf = File.ReadAllBytes(Path.Combine(h.DeviceDir, "Download", "analisis_3.pdf"));
         Assert.Contains("rendimiento en riesgo", System.Text.Encoding.Latin1.GetString(pdf));
+        cut.Render(p => p.Add(x => x.CursoId, h.Curso("Química").Id));
+        cut.WaitForAssertion(() => Assert.Equal("Química", cut.Find("h1").TextContent));
+        Assert.Empty(cut.FindAll(".pe-analisis-detalle"));
 
         await h.LoginAsync("estudiante", "Estudiante123!");
         var mio = h.Ctx.Render<AnalisisCurso>(p => p.Add(x => x.CursoId, curso.Id));

@@ -45,6 +45,12 @@ public class EvaluationTests : IAsyncLifetime
         Assert.Equal("Cada pregunta necesita al menos 2 opciones.", Error());
         Boton(cut, "+ Opción").ClickAndWait();
         cut.Find("input[placeholder='Opción 2']").ChangeAndWait("1");
+        Boton(cut, "+ Opción").ClickAndWait();
+        cut.Find("input[placeholder='Opción 3']").ChangeAndWait("2");
+        cut.Find("input[placeholder='Opción 1']").ChangeAndWait(" ");
+        Crear();
+        Assert.Equal("Cada pregunta necesita una opción correcta con texto.", Error());
+        cut.Find("input[placeholder='Opción 1']").ChangeAndWait("1/4");
         cut.FindAll("input[type=radio]")[1].ChangeAndWait(true);
         cut.FindAll("input[type=number]")[1].ChangeAndWait("5");
         Crear();
@@ -52,7 +58,7 @@ public class EvaluationTests : IAsyncLifetime
 
         var e = h.Store.Evaluaciones.Single();
         Assert.Equal(("Suma de fracciones", 60m, 5, 3), (e.Titulo, e.PuntajeAprobacion, e.TiempoLimiteMinutos, e.IntentosPermitidos));
-        Assert.Equal([("1/4", false), ("1", true)], e.Preguntas.Single().Opciones.Select(o => (o.Texto, o.EsCorrecta)));
+        Assert.Equal([("1/4", false), ("1", true), ("2", false)], e.Preguntas.Single().Opciones.Select(o => (o.Texto, o.EsCorrecta)));
         Assert.EndsWith($"/evaluaciones/{e.Id}/vista-previa", h.Nav.Uri);
     }
 
@@ -65,6 +71,8 @@ public class EvaluationTests : IAsyncLifetime
         cut.WaitForAssertion(() => Assert.Contains("Repaso", cut.Find("h2, .h5").TextContent));
         Assert.Contains("2. Tres tercios", cut.Markup);
         Assert.Contains("Dos mitades (no)", cut.Markup);
+        Boton(cut, "Volver al curso").ClickAndWait();
+        Assert.EndsWith($"/cursos/{curso.Id}", h.Nav.Uri);
     }
 
     private IRenderedComponent<EvaluacionRendir> Rendir(Evaluacion e)
@@ -130,6 +138,10 @@ public class EvaluationTests : IAsyncLifetime
         var hoja = libro.Worksheet(1);
         Assert.Equal(("Elena Estudiante", "Parcial", 40.0), (hoja.Cell(3, 1).GetString(), hoja.Cell(3, 3).GetString(), hoja.Cell(3, 4).GetDouble()));
         Assert.True(hoja.Cell(4, 1).IsEmpty());
+
+        h.Get<ApiSettings>().SetBaseUrl("http://127.0.0.1:1");
+        var sinRed = h.Ctx.Render<Calificaciones>();
+        sinRed.WaitForAssertion(() => Assert.Single(sinRed.FindAll(".pe-alert")));
     }
 
     [Fact]

@@ -78,6 +78,9 @@ public class ProfileTests : IAsyncLifetime
         cut.FindComponents<InputFile>()[1].UploadFiles(InputFileContent.CreateFromBinary(new byte[9 << 20], "grande.png", contentType: "image/png"));
         cut.WaitForAssertion(() => Assert.Equal("La imagen supera el límite de 8 MB.", cut.Find(".pe-alert-danger").TextContent));
         Assert.Equal((null, null), (Estudiante.Foto, Estudiante.Banner));
+        cut.FindComponents<InputFile>()[1].UploadFiles(InputFileContent.CreateFromBinary(Png, "banner.png", contentType: "image/png"));
+        cut.WaitForAssertion(() => Assert.Equal("Banner actualizado.", cut.Find(".pe-alert-success").TextContent));
+        Assert.Empty(cut.FindAll(".pe-alert-danger"));
 
         Campo("Nuevo correo").ChangeAndWait("elena@nuevo.pe");
         Campo("Contraseña actual").ChangeAndWait("mala");

@@ -28,6 +28,7 @@ public class AdminPermisos : ComponentBase
     private async Task Cargar()
     {
         loading = true;
+        error = null;
         try
         {
             permisos = await Api.ListarPermisosAsync(modulo) ?? new();

@@ -191,6 +191,9 @@ public class AnalisisCurso : ComponentBase
     {
         loading = true;
         error = null;
+        ok = null;
+        analisisEstudiante = null;
+        analisisSeleccionado = null;
         try
         {
             curso = await Api.ObtenerCursoAsync(CursoId);
@@ -224,6 +227,7 @@ public class AnalisisCurso : ComponentBase
     {
         generando = true;
         error = null;
+        ok = null;
         try
         {
             analisisEstudiante = await Api.GenerarAnalisisEstudianteAsync(CursoId, Auth.Usuario!.Id);
@@ -243,6 +247,7 @@ public class AnalisisCurso : ComponentBase
     {
         generando = true;
         error = null;
+        ok = null;
         try
         {
             analisisSeleccionado = await Api.GenerarAnalisisEstudianteAsync(CursoId, estudianteId);
@@ -263,6 +268,7 @@ public class AnalisisCurso : ComponentBase
     {
         generando = true;
         error = null;
+        ok = null;
         try
         {
             await Api.GenerarAnalisisCursoAsync(CursoId);
@@ -282,6 +288,7 @@ public class AnalisisCurso : ComponentBase
     private async Task VerAnalisis(int estudianteId)
     {
         error = null;
+        ok = null;
         try
         {
             analisisSeleccionado = await Api.ObtenerAnalisisEstudianteAsync(CursoId, estudianteId);
@@ -296,6 +303,7 @@ public class AnalisisCurso : ComponentBase
     {
         descargando = true;
         error = null;
+        ok = null;
         try
         {
             var url = $"{Settings.ApiV1}/ia/cursos/{CursoId}/estudiantes/{estudianteId}/analisis/pdf";

@@ -134,7 +134,7 @@ namespace telmerix.Components.Pages
             }
 
             b.OpenComponent<PeAlert>(62);
-            b.AddComponentParameter(63, "Message", error);
+            b.AddComponentParameter(63, "Message", resumen == null ? null : error);
             b.CloseComponent();
 
             b.CloseElement();

@@ -47,7 +47,11 @@ public class ChatIa : ComponentBase
         b.AddAttribute(3, "class", "pe-page pe-chat");
         if (!Auth.PuedeUsarIaChat() && !puedeConstructor)
         {
-            b.AddMarkupContent(4, "<div class=\"pe-glass-card\"><p class=\"mb-0\">No tienes permiso para usar el tutor IA.</p></div>");
+            if (error == null)
+                b.AddMarkupContent(4, "<div class=\"pe-glass-card\"><p class=\"mb-0\">No tienes permiso para usar el tutor IA.</p></div>");
+            b.OpenComponent<PeAlert>(109);
+            b.AddComponentParameter(110, "Message", error);
+            b.CloseComponent();
         }
         else if (loading)
         {
@@ -266,6 +270,10 @@ public class ChatIa : ComponentBase
             var c = await Api.PuedeModoConstructorAsync();
             puedeConstructor = c.PuedeConstructor;
         }
+        catch (ApiException ex) when (ex.StatusCode is 0 or >= 500)
+        {
+            error = ex.Message;
+        }
         catch { }
 
         if (!Auth.PuedeUsarIaChat() && !puedeConstructor)
@@ -405,8 +413,11 @@ public class ChatIa : ComponentBase
         catch (ApiException ex)
         {
             error = ex.Message;
-            mensajes.RemoveAt(mensajes.Count - 1);
-            texto = msg;
+            if (mensajes[^1].Rol == "user")
+            {
+                mensajes.RemoveAt(mensajes.Count - 1);
+                texto = msg;
+            }
         }
         finally
         {

@@ -243,6 +243,7 @@ public class CursoDetalle : ComponentBase
         loading = true;
         error = null;
         heroStyle = null;
+        progreso = null;
         try
         {
             curso = await Api.ObtenerCursoAsync(CursoId);

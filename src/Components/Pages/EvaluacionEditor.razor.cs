@@ -228,6 +228,8 @@ public class EvaluacionEditor : ComponentBase
             if (string.IsNullOrWhiteSpace(p.Enunciado)) { error = "Completa todos los enunciados."; return; }
             if (p.Opciones.Count(o => !string.IsNullOrWhiteSpace(o)) < 2)
             { error = "Cada pregunta necesita al menos 2 opciones."; return; }
+            if (string.IsNullOrWhiteSpace(p.Opciones.ElementAtOrDefault(p.CorrectaIndex)))
+            { error = "Cada pregunta necesita una opción correcta con texto."; return; }
         }
         guardando = true;
         try

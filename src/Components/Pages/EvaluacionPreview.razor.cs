@@ -116,11 +116,23 @@ public class EvaluacionPreview : ComponentBase
         }
     }
 
-    private void Volver()
+    private async Task Volver()
     {
         if (_moduloId > 0)
-            Nav.NavigateTo("/cursos", forceLoad: false);
+            Nav.NavigateTo(await RutaCursoDelModulo(), forceLoad: false);
         else
             Nav.NavigateTo("/cursos", forceLoad: false);
+    }
+
+    private async Task<string> RutaCursoDelModulo()
+    {
+        try
+        {
+            foreach (var c in await Api.ListarCursosAsync() ?? new())
+                if ((await Api.ModulosAsync(c.Id))?.Any(m => m.Id == _moduloId) == true)
+                    return $"/cursos/{c.Id}";
+        }
+        catch (ApiException) { }
+        return "/cursos";
     }
 }

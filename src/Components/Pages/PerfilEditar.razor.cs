@@ -347,6 +347,7 @@ public class PerfilEditar : ComponentBase
     {
         var file = e.File;
         guardandoPerfil = true;
+        error = null;
         try
         {
             await using var stream = file.OpenReadStream(8 * 1024 * 1024);
@@ -373,6 +374,7 @@ public class PerfilEditar : ComponentBase
 
     private async Task QuitarAvatar()
     {
+        error = null;
         try
         {
             await Api.QuitarAvatarAsync();
@@ -388,6 +390,7 @@ public class PerfilEditar : ComponentBase
 
     private async Task QuitarBanner()
     {
+        error = null;
         try
         {
             await Api.QuitarBannerAsync();

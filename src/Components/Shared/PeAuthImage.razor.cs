@@ -57,15 +57,18 @@ public class PeAuthImage : ComponentBase
 
         loading = true;
         dataUrl = null;
-        loadedUrl = Url;
+        var url = loadedUrl = Url;
         try
         {
-            dataUrl = await Downloads.GetDataUrlAsync(Url);
+            var cargada = await Downloads.GetDataUrlAsync(url);
+            if (url == loadedUrl)
+                dataUrl = cargada;
         }
         catch { }
         finally
         {
-            loading = false;
+            if (url == loadedUrl)
+                loading = false;
         }
     }
 }
